@@ -22,7 +22,7 @@ public class SheathTrigger : MonoBehaviour {
             Debug.Log("[SheathTrigger] OnTriggerEnter detected: " + other.gameObject.name);
 
         // Only react when the sheath is empty/open
-        if (Sheath.CurrentState != LinearSheath.SheathState.EmptyOpen)
+        if (Sheath.CurrentState != LinearSheath.SheathState.Free)
             return;
 
         // Check if the colliding object is a blade tip
@@ -31,7 +31,7 @@ public class SheathTrigger : MonoBehaviour {
         {
             // Find LinearBayonet component on this object or any parent
             LinearBayonet bayo = other.GetComponentInParent<LinearBayonet>();
-            if (bayo != null && bayo.CurrentState == LinearBayonet.BayonetState.EmptyFree)
+            if (bayo != null && bayo.CurrentState == LinearBayonet.State.Free)
             {
                 // Only allow sheathing if the bayonet is not currently attached to a gun
                 if (bayo.curMount != null)

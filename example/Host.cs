@@ -1,0 +1,120 @@
+// The game's part: the frame loop the game runs, and the player's two hands.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using FistVR;
+using UnityEngine;
+
+public static class Host
+{
+    public const float FrameTime = 1f / 90f;
+    public static readonly List<FVRViveHand> Hands = new List<FVRViveHand>();
+    static readonly HashSet<MonoBehaviour> s_started = new HashSet<MonoBehaviour>();
+
+    // A new scene: time back to 0, no hands, nothing started.
+    public static void Reset()
+    {
+        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+            if (go.transform.parent == null) UnityEngine.Object.Destroy(go);
+        Hands.Clear();
+        s_started.Clear();
+        Time.time = 0f;
+        Time.frameCount = 0;
+        Time.deltaTime = FrameTime;
+        Time.fixedDeltaTime = FrameTime;
+    }
+
+    // An object built inactive, so that its components' fields are set before Awake; Activate wakes it.
+    public static GameObject Build(string name, Transform parent, Vector3 localPos)
+    {
+        GameObject go = new GameObject(name);
+        if (parent == null) go.SetActive(false);
+        else go.transform.SetParent(parent, false);
+        go.transform.localPosition = localPos;
+        return go;
+    }
+
+    public static void Activate(GameObject root) { root.SetActive(true); }
+
+    public static FVRViveHand MakeHand(string name, bool right)
+    {
+        FVRViveHand hand = new GameObject(name).AddComponent<FVRViveHand>();
+        hand.IsThisTheRightHand = right;
+        Hands.Add(hand);
+        return hand;
+    }
+
+    // The hand goes to pos over one frame: its tracked velocity is what that move makes.
+    public static void MoveHand(FVRViveHand hand, Vector3 pos)
+    {
+        hand.Input.VelLinearWorld = (pos - hand.Input.Pos) / FrameTime;
+        hand.Input.Pos = pos;
+        hand.transform.position = pos;
+    }
+
+    public static void Grab(FVRViveHand hand, FVRInteractiveObject obj)
+    {
+        MoveHand(hand, obj.transform.position);
+        hand.Input.VelLinearWorld = Vector3.zero;
+        obj.BeginInteraction(hand);
+    }
+
+    public static void Release(FVRViveHand hand)
+    {
+        if (hand.CurrentInteractable != null) hand.CurrentInteractable.EndInteraction(hand);
+    }
+
+    public static void Frame()
+    {
+        Time.deltaTime = FrameTime;
+        Time.fixedDeltaTime = FrameTime;
+        Time.time += FrameTime;
+        Time.frameCount++;
+        List<MonoBehaviour> all = new List<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+        all.Sort((a, b) => Order(a).CompareTo(Order(b)));
+        foreach (MonoBehaviour b in all)
+            if (Live(b) && s_started.Add(b)) MonoBehaviour.DeliverMessage(b, "Start");
+        Send(all, "Update");
+        Send(all, "FixedUpdate");
+        foreach (MonoBehaviour b in all)
+        {
+            FVRInteractiveObject io = b as FVRInteractiveObject;
+            if (io != null && Live(io)) { io.FVRUpdate(); io.FVRFixedUpdate(); }
+        }
+        foreach (FVRViveHand hand in Hands)
+            if (hand.CurrentInteractable != null) hand.CurrentInteractable.UpdateInteraction(hand);
+        Send(all, "LateUpdate");
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) Frame();
+    }
+
+    static void Send(List<MonoBehaviour> all, string message)
+    {
+        foreach (MonoBehaviour b in all)
+            if (Live(b)) MonoBehaviour.DeliverMessage(b, message);
+    }
+
+    static bool Live(MonoBehaviour b)
+    {
+        return b != null && b.isActiveAndEnabled;
+    }
+
+    static int Order(MonoBehaviour b)
+    {
+        DefaultExecutionOrder attr = (DefaultExecutionOrder)Attribute.GetCustomAttribute(b.GetType(), typeof(DefaultExecutionOrder));
+        return attr != null ? attr.order : 0;
+    }
+
+    public static string Vec(Vector3 v)
+    {
+        return string.Format("({0:0.000}, {1:0.000}, {2:0.000})", v.x, v.y, v.z);
+    }
+
+    public static float Angle(float euler)
+    {
+        return euler > 180f ? euler - 360f : euler;
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the game's assembly (FistVR): only what src/ calls.
+// The SteamVR types (namespace Valve.VR) that the hand's fields name.
+namespace Valve.VR
+{
+    public enum SteamVR_Input_Sources
+    {
+        Any,
+        LeftHand,
+        RightHand
+    }
+
+    public class SteamVR_Action_Vibration
+    {
+        public void Execute(float secondsFromNow, float durationSeconds, float frequency, float amplitude, SteamVR_Input_Sources inputSource) { }
+    }
+}
