@@ -64,6 +64,36 @@ public static class Host
         if (hand.CurrentInteractable != null) hand.CurrentInteractable.EndInteraction(hand);
     }
 
+    // The hand pokes the object (a button pushed by the finger).
+    public static void Poke(FVRViveHand hand, FVRInteractiveObject obj)
+    {
+        MoveHand(hand, obj.transform.position);
+        obj.Poke(hand);
+    }
+
+    // Physics reports that collider other entered (or left) the trigger collider trigger.
+    public static void TriggerEnter(Collider trigger, Collider other) { Message(trigger, other, "OnTriggerEnter"); }
+    public static void TriggerExit(Collider trigger, Collider other) { Message(trigger, other, "OnTriggerExit"); }
+
+    // Physics reports a collision of body with other: to the behaviours of body's collider object and of its rigidbody's.
+    public static void Collide(Collider body, Collider other, Vector3 relativeVelocity)
+    {
+        Collision c = new Collision();
+        c.collider = other;
+        c.relativeVelocity = relativeVelocity;
+        c.contacts = new ContactPoint[] { new ContactPoint { point = other.ClosestPoint(body.transform.position), normal = (body.transform.position - other.transform.position).normalized, otherCollider = other, thisCollider = body } };
+        Message(body, c, "OnCollisionEnter");
+    }
+
+    static void Message(Collider target, object arg, string message)
+    {
+        List<GameObject> receivers = new List<GameObject> { target.gameObject };
+        if (target.attachedRigidbody != null && target.attachedRigidbody.gameObject != target.gameObject) receivers.Add(target.attachedRigidbody.gameObject);
+        foreach (GameObject go in receivers)
+            foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>())
+                if (Live(b)) MonoBehaviour.DeliverMessage(b, message, arg);
+    }
+
     public static void Frame()
     {
         Time.deltaTime = FrameTime;
@@ -84,6 +114,13 @@ public static class Host
         foreach (FVRViveHand hand in Hands)
             if (hand.CurrentInteractable != null) hand.CurrentInteractable.UpdateInteraction(hand);
         Send(all, "LateUpdate");
+        foreach (FVRViveHand hand in Hands)
+        {
+            // A button's Down and Up are true for the one frame in which it changed.
+            hand.Input.TriggerDown = false;
+            hand.Input.TouchpadDown = hand.Input.TouchpadUp = false;
+            hand.Input.AXButtonDown = hand.Input.BYButtonDown = false;
+        }
     }
 
     public static void Frames(int n)

@@ -56,6 +56,7 @@ public class FlaregunScene
         }
     }
 
+    [Scenario("FlaregunBarrelHandle")]
     public static void Play(TextWriter log)
     {
         FlaregunScene s = Build();
