@@ -36,10 +36,17 @@ public static class Host
 
     public static void Activate(GameObject root) { root.SetActive(true); }
 
+    // A prefab asset: active itself but out of the scene (under an inactive holder), so Instantiate makes live copies.
+    public static GameObject Prefab(string name)
+    {
+        return Build(name, Build(name + " (asset)", null, Vector3.zero).transform, Vector3.zero);
+    }
+
     public static FVRViveHand MakeHand(string name, bool right)
     {
         FVRViveHand hand = new GameObject(name).AddComponent<FVRViveHand>();
         hand.IsThisTheRightHand = right;
+        hand.PalmTransform = hand.transform;
         Hands.Add(hand);
         return hand;
     }
@@ -71,9 +78,17 @@ public static class Host
         obj.Poke(hand);
     }
 
-    // Physics reports that collider other entered (or left) the trigger collider trigger.
+    // The hand touches a simple-interact object and presses its interact button: the game calls SimpleInteraction.
+    public static void Tap(FVRViveHand hand, FVRInteractiveObject obj)
+    {
+        MoveHand(hand, obj.transform.position);
+        if (obj.IsSimpleInteract) obj.SimpleInteraction(hand);
+    }
+
+    // Physics reports that collider other entered (left, or stays in) the trigger collider trigger.
     public static void TriggerEnter(Collider trigger, Collider other) { Message(trigger, other, "OnTriggerEnter"); }
     public static void TriggerExit(Collider trigger, Collider other) { Message(trigger, other, "OnTriggerExit"); }
+    public static void TriggerStay(Collider trigger, Collider other) { Message(trigger, other, "OnTriggerStay"); }
 
     // Physics reports a collision of body with other: to the behaviours of body's collider object and of its rigidbody's.
     public static void Collide(Collider body, Collider other, Vector3 relativeVelocity)
@@ -126,6 +141,16 @@ public static class Host
     public static void Frames(int n)
     {
         for (int i = 0; i < n; i++) Frame();
+    }
+
+    // Up to n frames, printing state() every step frames, stopping once done() holds.
+    public static void Frames(System.IO.TextWriter log, int n, int step, Func<string> state, Func<bool> done)
+    {
+        for (int i = 1; i <= n && !done(); i++)
+        {
+            Frame();
+            if (i % step == 0 || done()) log.WriteLine("  after {0,2} frames: {1}", i, state());
+        }
     }
 
     static void Send(List<MonoBehaviour> all, string message)

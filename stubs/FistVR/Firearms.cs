@@ -254,6 +254,7 @@ namespace FistVR
         public RevolverCylinder Cylinder;
         public FVRFireArmChamber[] Chambers = new FVRFireArmChamber[0];
         public int m_curChamber;
+        public float m_cylinderCloseVel;
 
         private bool m_isCylinderArmLocked = true;
         private float CylinderArmRot;
@@ -263,7 +264,8 @@ namespace FistVR
 
         public int CurChamber { get { return m_curChamber; } set { m_curChamber = value; } }
 
-        public void AddCylinderCloseVel(float f) { }
+        // Held until the game swings the arm by it (the host plays that part).
+        public void AddCylinderCloseVel(float f) { m_cylinderCloseVel += f; }
     }
 
     public class SingleActionRevolverCylinder : MonoBehaviour
@@ -366,6 +368,7 @@ namespace FistVR
         public Transform RoundPos_Magazine;
         public bool IsSlideLockUp;
         public bool m_isSafetyEngaged;
+        public FVRFirearmMovingProxyRound m_proxy;
 
         private bool m_isSlideLockMechanismEngaged;
         private bool m_isHammerCocked;
@@ -386,7 +389,13 @@ namespace FistVR
             m_isHammerCocked = false;
         }
 
-        public void ExtractRound() { }
+        // The slide pulls the magazine's top round into the gun's moving proxy.
+        public void ExtractRound()
+        {
+            if (m_proxy == null || m_proxy.IsFull || Magazine == null || !Magazine.HasARound()) return;
+            Magazine.m_numRounds--;
+            m_proxy.IsFull = true;
+        }
 
         public void EngageSlideRelease()
         {

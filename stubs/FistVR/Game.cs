@@ -64,7 +64,15 @@ namespace FistVR
 
     public class FVRSceneSettings : MonoBehaviour
     {
-        public void OnPerceiveableSound(float loudness, float maxDistanceHeard, Vector3 pos, int iff, AIEntity source) { }
+        public delegate void PerceiveableSound(float loudness, float maxDistanceHeard, Vector3 pos, int iff, AIEntity source);
+
+        // The AI that listens (in the game, each Sosig) subscribes here.
+        public event PerceiveableSound PerceiveableSoundEvent;
+
+        public void OnPerceiveableSound(float loudness, float maxDistanceHeard, Vector3 pos, int iff, AIEntity source)
+        {
+            if (PerceiveableSoundEvent != null) PerceiveableSoundEvent(loudness, maxDistanceHeard, pos, iff, source);
+        }
     }
 
     public class FVRMovementManager : MonoBehaviour

@@ -256,7 +256,7 @@ namespace FistVR
         public ControlMode CMode;
         public Transform PalmTransform;
         public FVRHaptics Buzzer = new FVRHaptics();
-        public SteamVR_Action_Vibration Vibration;
+        public SteamVR_Action_Vibration Vibration = new SteamVR_Action_Vibration();
         public SteamVR_Input_Sources HandSource;
         public FVRInteractiveObject m_currentInteractable;
 

@@ -29,18 +29,24 @@ namespace FistVR
     {
         public bool CanBeSevered;
         public bool CanBeKnockedOut;
+        // What the last reaction of each kind was given (amount or seconds); the game's reactions are not modelled.
+        public float m_shudderAmount;
+        public float m_staggerTime;
+        public float m_concussTime;
+        public float m_stunTime;
+        public float m_unconsciousTime;
 
         private float m_maxUnconsciousTime;
 
-        public void Shudder(float f) { }
+        public void Shudder(float f) { m_shudderAmount = f; }
 
-        public void Stagger(float f) { }
+        public void Stagger(float f) { m_staggerTime = f; }
 
-        public void Concuss(float f) { }
+        public void Concuss(float f) { m_concussTime = f; }
 
-        public void Stun(float f) { }
+        public void Stun(float f) { m_stunTime = f; }
 
-        public void KnockUnconscious(float f) { }
+        public void KnockUnconscious(float f) { m_unconsciousTime = f; }
 
         public void SpawnLargeMustardBurst(Vector3 point, Vector3 dir) { }
     }
@@ -52,11 +58,15 @@ namespace FistVR
         public Sosig S;
         public SosigBodyPart BodyPart;
         public CharacterJoint J;
+        // The last damage taken, and whether the link was blown apart or cut off (no gibs, no joint breaking).
+        public Damage m_lastDamage;
+        public bool m_isExploded;
+        public bool m_isJointSevered;
 
-        public void Damage(Damage d) { }
+        public void Damage(Damage d) { m_lastDamage = d; }
 
-        public void LinkExplodes(Damage.DamageClass damClass) { }
+        public void LinkExplodes(Damage.DamageClass damClass) { m_isExploded = true; }
 
-        public void SeverJoint(Damage.DamageClass damClass, bool isPullApart) { }
+        public void SeverJoint(Damage.DamageClass damClass, bool isPullApart) { m_isJointSevered = true; }
     }
 }

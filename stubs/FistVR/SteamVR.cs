@@ -11,6 +11,10 @@ namespace Valve.VR
 
     public class SteamVR_Action_Vibration
     {
-        public void Execute(float secondsFromNow, float durationSeconds, float frequency, float amplitude, SteamVR_Input_Sources inputSource) { }
+        // The pulse last sent to the controller.
+        public float m_frequency;
+        public float m_amplitude;
+
+        public void Execute(float secondsFromNow, float durationSeconds, float frequency, float amplitude, SteamVR_Input_Sources inputSource) { m_frequency = frequency; m_amplitude = amplitude; }
     }
 }
