@@ -36,6 +36,28 @@ public class FlaregunScene
         Gun.SetAnimatedComponent(Gun.Hinge, Gun.RotOut, FVRPhysicalObject.InterpStyle.Rotation, Gun.HingeAxis);
     }
 
+    // The game's own Flaregun goes into its Firing state when it fires.
+    public void FireFlare()
+    {
+        Gun.m_hingeState = Flaregun.HingeState.Firing;
+    }
+
+    // The gun hand flicks the muzzle down sharply (rad/s about the hinge axis) for some frames, then holds still until the barrel latches.
+    public void FlickWrist(TextWriter log, float radPerSec, int flickFrames)
+    {
+        GunHand.Input.VelAngularWorld = new Vector3(radPerSec, 0f, 0f);
+        Host.Frames(log, flickFrames, 1, () => Hinge, () => Latched);
+        GunHand.Input.VelAngularWorld = Vector3.zero;
+        if (!Latched) log.WriteLine(" then holds still:");
+        Host.Frames(log, 30, 1, () => Hinge, () => Latched);
+    }
+
+    public string Hinge { get { return string.Format("hinge {0,5:0.0} deg, state {1}, hinge lerp {2:0.00}", HingeAngle, Gun.m_hingeState, Gun.m_hingeLerp); } }
+
+    public bool Latched { get { return Gun.m_hingeState == Flaregun.HingeState.Idle; } }
+
+    public string Foregrip { get { return (Gun.AltGrip == Handle ? "the barrel handle" : "none") + ", grip functions " + Handle.FunctionalityEnabled; } }
+
     public float HingeAngle { get { return Host.Angle(Gun.Hinge.localEulerAngles.x); } }
 
     // The off hand, holding the barrel handle, goes to the point of its arc at that hinge angle.
@@ -49,7 +71,7 @@ public class FlaregunScene
     public void PushShut(TextWriter log, int steps)
     {
         Host.Grab(OffHand, Handle);
-        for (int i = 1; i <= steps && Gun.m_hingeState != Flaregun.HingeState.Idle; i++)
+        for (int i = 1; i <= steps && !Latched; i++)
         {
             SwingHandTo(Gun.RotOut * (1f - (float)i / steps));
             log.WriteLine("  hand at {0}: hinge {1,5:0.0} deg, state {2}", Host.Vec(OffHand.Input.Pos), HingeAngle, Gun.m_hingeState);
@@ -60,15 +82,30 @@ public class FlaregunScene
     public static void Play(TextWriter log)
     {
         FlaregunScene s = Build();
-        s.OpenBreech();
-        log.WriteLine("Breech released: the barrel falls open under gravity");
-        for (int i = 1; i <= 4; i++)
-        {
-            Host.Frames(15);
-            log.WriteLine("  after {0,2} frames: hinge {1,5:0.0} deg, state {2}", i * 15, s.HingeAngle, s.Gun.m_hingeState);
-        }
+        log.WriteLine("Breech closed, the gun in the right hand. The left hand takes the barrel handle:");
+        Host.Grab(s.OffHand, s.Handle);
+        Host.Frame();
+        log.WriteLine("  foregrip: {0}", s.Foregrip);
+        Host.Release(s.OffHand);
+        log.WriteLine("  left hand lets go: foregrip: {0}", s.Foregrip);
+
+        s.FireFlare();
+        log.WriteLine("The gun fires: state {0}", s.Gun.m_hingeState);
+        Host.Frame();
+        log.WriteLine("  next frame the handle takes it over: state {0}, hinge {1:0.0} deg; the barrel falls open under gravity", s.Gun.m_hingeState, s.HingeAngle);
+        Host.Frames(log, 45, 15, () => s.Hinge, () => false);
+
         log.WriteLine("The off hand grabs the barrel handle and pushes it shut:");
         s.PushShut(log, 12);
-        log.WriteLine("Latched: hinge {0:0.0} deg, state {1}, foregrip {2}", s.HingeAngle, s.Gun.m_hingeState, s.Gun.AltGrip == s.Handle ? "the barrel handle" : "none");
+        Host.Frame();
+        log.WriteLine("Latched: hinge {0:0.0} deg, state {1}, foregrip: {2}", s.HingeAngle, s.Gun.m_hingeState, s.Foregrip);
+        Host.Release(s.OffHand);
+
+        s.OpenBreech();
+        log.WriteLine("Breech released again: the barrel falls open");
+        Host.Frames(log, 30, 15, () => s.Hinge, () => false);
+        log.WriteLine("The gun hand flicks its wrist, 15 rad/s muzzle-down for 4 frames:");
+        s.FlickWrist(log, 15f, 4);
+        log.WriteLine("Latched by the flick: hinge {0:0.0} deg, state {1}", s.HingeAngle, s.Gun.m_hingeState);
     }
 }
