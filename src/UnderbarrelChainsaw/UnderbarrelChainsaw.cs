@@ -168,7 +168,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
         else
         {
             // Reset the lodge timer while not lodged
-            m_lodgeContactTimer = 0f;
+            if (m_timeSinceCollision >= 0.2f) m_lodgeContactTimer = 0f;
         }
 
         if (framesTilFlash > 0) framesTilFlash--;
@@ -258,7 +258,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
 
                             if (link != null && m_sawingIntensity > 0.5f && !m_isCustomLodged)
                             {
-                                m_lodgeContactTimer += Time.deltaTime;
+                                m_lodgeContactTimer += 0.1f;
                                 // Once the contact timer reaches 0.4s, lodge with a fixed joint
                                 if (m_lodgeContactTimer >= 0.4f)
                                 {
