@@ -448,7 +448,6 @@ namespace FistVR
         {
             public float SelectorPosition;
             public FireSelectorModeType ModeType;
-            public int BurstAmount;
         }
 
         public ClosedBolt Bolt;

@@ -231,10 +231,6 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-    }
-
     public class GameObject : Object
     {
         internal static readonly List<GameObject> s_all = new List<GameObject>();

@@ -8,15 +8,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
 
     public class PhysicMaterial : Object
     {
@@ -147,8 +138,6 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
 
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
@@ -182,13 +171,6 @@ namespace UnityEngine
             Vector3 it = inertiaTensor;
             Vector3 inv = new Vector3(it.x == 0f ? 0f : 1f / it.x, it.y == 0f ? 0f : 1f / it.y, it.z == 0f ? 0f : 1f / it.z);
             angularVelocity += r * Change(Quaternion.Inverse(r) * torque, mode, inv);
-        }
-
-        public void AddForceAtPosition(Vector3 force, Vector3 position) { AddForceAtPosition(force, position, ForceMode.Force); }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - transform.position, force), mode);
         }
     }
 

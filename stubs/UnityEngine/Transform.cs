@@ -67,13 +67,6 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.m_parent)
-                if (t == parent) return true;
-            return false;
-        }
-
         // A direct child by name, or a path "a/b/c" of children.
         public Transform Find(string n)
         {
@@ -131,6 +124,5 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public Vector3 TransformVector(Vector3 v) { return TransformPoint(v) - TransformPoint(Vector3.zero); }
-        public Vector3 InverseTransformVector(Vector3 v) { return InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero); }
     }
 }
