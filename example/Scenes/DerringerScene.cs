@@ -4,12 +4,11 @@ using System.IO;
 using FistVR;
 using UnityEngine;
 
-public class DerringerScene
+public class DerringerScene : BreakActionScene
 {
     public Derringer Gun;
     public DerringerBarrelLatch Latch;
     public DerringerBarrelSwitcherHelper Switcher;
-    public FVRViveHand GunHand, OffHand;
     public Transform[] Muzzles = new Transform[2];
     public FVRFireArmRecoilProfile[] Recoil = { new FVRFireArmRecoilProfile(), new FVRFireArmRecoilProfile() };
     public FVRFireArmRecoilProfile[] RecoilStocked = { new FVRFireArmRecoilProfile(), new FVRFireArmRecoilProfile() };
@@ -89,9 +88,9 @@ public class DerringerScene
 
     public string Foregrip { get { return (Gun.AltGrip == Latch ? "the barrel latch" : "none") + ", grip functions " + Latch.FunctionalityEnabled; } }
 
-    public string Hinge { get { return string.Format("hinge {0,5:0.0} deg, state {1}, hinge lerp {2:0.00}", HingeAngle, Gun.m_hingeState, Gun.m_hingeLerp); } }
+    public override string Hinge { get { return string.Format("hinge {0,5:0.0} deg, state {1}, hinge lerp {2:0.00}", HingeAngle, Gun.m_hingeState, Gun.m_hingeLerp); } }
 
-    public bool Latched { get { return Gun.m_hingeState == Derringer.HingeState.Closed; } }
+    public override bool Latched { get { return Gun.m_hingeState == Derringer.HingeState.Closed; } }
 
     // The off hand, holding the barrel, goes to the point of its arc at that hinge angle.
     public void SwingHandTo(TextWriter log, float angle)
@@ -108,16 +107,6 @@ public class DerringerScene
         for (float angle = HingeAngle - degPerFrame; !Latched && angle > -degPerFrame; angle -= degPerFrame)
             SwingHandTo(log, Mathf.Max(0f, angle));
         Host.Release(OffHand);
-    }
-
-    // The gun hand flicks the muzzle down sharply (rad/s about the hinge axis) for some frames, then holds still until the barrel latches.
-    public void FlickWrist(TextWriter log, float radPerSec, int flickFrames)
-    {
-        GunHand.Input.VelAngularWorld = new Vector3(radPerSec, 0f, 0f);
-        Host.Frames(log, flickFrames, 1, () => Hinge, () => Latched);
-        GunHand.Input.VelAngularWorld = Vector3.zero;
-        if (!Latched) log.WriteLine(" then holds still:");
-        Host.Frames(log, 30, 1, () => Hinge, () => Latched);
     }
 
     // The player presses the gun hand's touchpad at those axes for a frame.

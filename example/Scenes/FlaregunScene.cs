@@ -3,11 +3,10 @@ using System.IO;
 using FistVR;
 using UnityEngine;
 
-public class FlaregunScene
+public class FlaregunScene : BreakActionScene
 {
     public Flaregun Gun;
     public FlaregunBarrelHandle Handle;
-    public FVRViveHand GunHand, OffHand;
 
     // The prefab: the gun at the origin, its hinge, and the barrel handle 10 cm ahead of the hinge; the gun in the right hand.
     public static FlaregunScene Build()
@@ -42,19 +41,9 @@ public class FlaregunScene
         Gun.m_hingeState = Flaregun.HingeState.Firing;
     }
 
-    // The gun hand flicks the muzzle down sharply (rad/s about the hinge axis) for some frames, then holds still until the barrel latches.
-    public void FlickWrist(TextWriter log, float radPerSec, int flickFrames)
-    {
-        GunHand.Input.VelAngularWorld = new Vector3(radPerSec, 0f, 0f);
-        Host.Frames(log, flickFrames, 1, () => Hinge, () => Latched);
-        GunHand.Input.VelAngularWorld = Vector3.zero;
-        if (!Latched) log.WriteLine(" then holds still:");
-        Host.Frames(log, 30, 1, () => Hinge, () => Latched);
-    }
+    public override string Hinge { get { return string.Format("hinge {0,5:0.0} deg, state {1}, hinge lerp {2:0.00}", HingeAngle, Gun.m_hingeState, Gun.m_hingeLerp); } }
 
-    public string Hinge { get { return string.Format("hinge {0,5:0.0} deg, state {1}, hinge lerp {2:0.00}", HingeAngle, Gun.m_hingeState, Gun.m_hingeLerp); } }
-
-    public bool Latched { get { return Gun.m_hingeState == Flaregun.HingeState.Idle; } }
+    public override bool Latched { get { return Gun.m_hingeState == Flaregun.HingeState.Idle; } }
 
     public string Foregrip { get { return (Gun.AltGrip == Handle ? "the barrel handle" : "none") + ", grip functions " + Handle.FunctionalityEnabled; } }
 
