@@ -26,20 +26,20 @@ namespace OpenScripts2
     {
         public static void ModifyLocalPositionAxisValue(this Transform t, OpenScripts2_BasePlugin.Axis axis, float value)
         {
-            Vector3 pos = t.localPosition;
-            if (axis == OpenScripts2_BasePlugin.Axis.X) pos.x = value;
-            else if (axis == OpenScripts2_BasePlugin.Axis.Y) pos.y = value;
-            else pos.z = value;
-            t.localPosition = pos;
+            t.localPosition = WithAxisValue(t.localPosition, axis, value);
         }
 
         public static void ModifyLocalRotationAxisValue(this Transform t, OpenScripts2_BasePlugin.Axis axis, float value)
         {
-            Vector3 euler = t.localEulerAngles;
-            if (axis == OpenScripts2_BasePlugin.Axis.X) euler.x = value;
-            else if (axis == OpenScripts2_BasePlugin.Axis.Y) euler.y = value;
-            else euler.z = value;
-            t.localEulerAngles = euler;
+            t.localEulerAngles = WithAxisValue(t.localEulerAngles, axis, value);
+        }
+
+        private static Vector3 WithAxisValue(Vector3 v, OpenScripts2_BasePlugin.Axis axis, float value)
+        {
+            if (axis == OpenScripts2_BasePlugin.Axis.X) v.x = value;
+            else if (axis == OpenScripts2_BasePlugin.Axis.Y) v.y = value;
+            else v.z = value;
+            return v;
         }
     }
 
