@@ -53,6 +53,14 @@ public class HarshRecoilScene
         GunHand.Input.TriggerFloat = 0f;
     }
 
+    // The right hand catches the flying gun; the game's hand-following physics holds it still in the hand.
+    public void Catch()
+    {
+        Host.Grab(GunHand, Gun);
+        Gun.RootRigidbody.velocity = Vector3.zero;
+        Gun.RootRigidbody.angularVelocity = Vector3.zero;
+    }
+
     // The game's firearm ejects the spent case and chambers the next round.
     public void Cycle()
     {
@@ -126,6 +134,17 @@ public class HarshRecoilScene
         while (!s.Receiver.enabled && frames < 100) { Host.Frame(); frames++; }
         log.WriteLine("  colliders back on after {0} frames ({1:0.000} s): {2}", frames, frames * Host.FrameTime, s.State());
         while (s.Gun.RootRigidbody.angularDrag != 0.05f && frames < 300) { Host.Frame(); frames++; }
+        log.WriteLine("  angular drag back to {0:0.00} after {1} frames ({2:0.00} s)", s.Gun.RootRigidbody.angularDrag, frames, frames * Host.FrameTime);
+
+        s.Catch();
+        s.Cycle();
+        s.PullTrigger();
+        Host.Frames(10);
+        s.Catch();
+        s.Cycle();
+        s.PullTrigger();
+        log.WriteLine("Caught, fired one-handed, caught again 0.1 s later and fired once more: {0}", s.State());
+        for (frames = 0; s.Gun.RootRigidbody.angularDrag != 0.05f && frames < 300; frames++) Host.Frame();
         log.WriteLine("  angular drag back to {0:0.00} after {1} frames ({2:0.00} s)", s.Gun.RootRigidbody.angularDrag, frames, frames * Host.FrameTime);
     }
 }

@@ -184,6 +184,22 @@ public class RackRecoilTests
         Assert.Equal(0.05f, s.Gun.RootRigidbody.angularDrag);
     }
 
+    // A second disarm while the first one's drag is still raised restores the drag the gun had before both.
+    [Fact]
+    public void CaughtAndDisarmedAgainTheDragStillComesBack()
+    {
+        HarshRecoilScene s = HarshRecoilScene.Build();
+        Host.Frame();
+        s.PullTrigger();
+        Host.Frames(10);
+        s.Catch();
+        s.Cycle();
+        s.PullTrigger();
+        Assert.False(s.Gun.IsHeld);
+        Host.Frames(136);
+        Assert.Equal(0.05f, s.Gun.RootRigidbody.angularDrag);
+    }
+
     [Theory]
     [InlineData("foregrip", true)]
     [InlineData("two hands", true)]

@@ -157,7 +157,7 @@ public class HarshRecoilController : MonoBehaviour
                         Rigidbody rb = weapon.RootRigidbody;
                         if (rb != null)
                         {
-                            origAngularDrag = rb.angularDrag;
+                            if (dragRestoreTimer <= 0.0f) origAngularDrag = rb.angularDrag;
                             rb.angularDrag = postDisarmAngularDrag;
                             dragRestoreTimer = 1.5f;
                             Vector3 backForce = -weapon.transform.forward * recoilForceBack;
