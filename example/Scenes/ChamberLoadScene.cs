@@ -179,6 +179,7 @@ public class ChamberLoadScene
         log.WriteLine("A round loaded and fired, the gun level and shucked back:");
         Object.Destroy(LooseRound().gameObject);
         s.LoadRound();
+        log.WriteLine("  the next round loaded: proxy round z {0:0.000}", s.ProxyZ);
         s.FireRound();
         s.Shuck(3f, 1);
         log.WriteLine("  at 3 m/s for a frame: proxy round z {0:0.000}", s.ProxyZ);

@@ -330,6 +330,21 @@ public class LeverTubeTests
         if (ejected) Assert.True(-s.Seat.forward * 0.5f == ChamberLoadScene.LooseRound().RootRigidbody.velocity);
     }
 
+    [Fact]
+    public void AfterAGravityEjectionTheNextRoundIsShownSeated()
+    {
+        ChamberLoadScene s = ChamberLoadScene.Build();
+        s.LoadRound();
+        s.RaiseMuzzle(45f);
+        Host.Frames(23);
+        s.RaiseMuzzle(0f);
+        Object.Destroy(ChamberLoadScene.LooseRound().gameObject);
+        s.LoadRound();
+        Host.Frames(5);
+        Assert.True(s.Chamber.IsFull);
+        Assert.Equal(0f, s.ProxyZ);
+    }
+
     [Theory]
     [InlineData(3f, false, 3)]
     [InlineData(5f, true, 7)]

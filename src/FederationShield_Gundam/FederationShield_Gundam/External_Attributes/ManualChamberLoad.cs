@@ -203,6 +203,7 @@ public class ManualChamberLoad : FVRInteractiveObject
                         false
                     );
                     m_gravitySlideZ = 0.0f;
+                    if (chamber.ProxyRound != null) chamber.ProxyRound.localPosition = Vector3.zero;
 
                     if (debug) Debug.Log("ManualChamberLoad: Round ejected via gravity/shucking.");
                 }
