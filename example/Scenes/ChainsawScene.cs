@@ -222,6 +222,9 @@ public class ChainsawScene
             s.Hold(30);
             log.WriteLine("  after {0:0.00} s: {1}", i * 30 * Host.FrameTime, s.Motor());
         }
+        Quaternion engine = s.Saw.EngineRot.localRotation;
+        s.Hold(1);
+        log.WriteLine("  the engine assembly turns {0:0.0} deg in a frame, to x {1:0.0}", Quaternion.Angle(engine, s.Saw.EngineRot.localRotation), s.Saw.EngineRot.localEulerAngles.x);
         s.RightHand.Input.TriggerFloat = 0f;
         s.Hold(90);
         log.WriteLine("  trigger let go, 1 s later: {0}", s.Motor());

@@ -62,6 +62,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
     private Rigidbody m_customLodgeTargetRB = null;
     private SosigLink m_customLodgeLink = null;
     private float m_lodgeContactTimer = 0f;
+    private float m_engineRot = 0f;
 
     // Persistent buffers to avoid per-tick allocations
     private HashSet<IFVRDamageable> DamageablesToDoHS = new HashSet<IFVRDamageable>();
@@ -409,7 +410,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
         // Engine assembly rotation update
         if (UsesEngineRot && EngineRot != null)
         {
-            float rot = EngineRot.localEulerAngles.x;
+            float rot = m_engineRot;
             if (m_sawingIntensity > 0f)
             {
                 rot += Time.deltaTime * (360 + (m_sawingIntensity * 1200f));
@@ -419,6 +420,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
                 rot += Time.deltaTime * (360 * m_motorSpeed);
             }
             rot = Mathf.Repeat(rot, 360f);
+            m_engineRot = rot;
             EngineRot.localEulerAngles = new Vector3(rot, 0f, 0f);
         }
 

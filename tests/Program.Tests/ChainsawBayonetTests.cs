@@ -45,6 +45,19 @@ public class ChainsawBayonetTests
         Assert.Equal(0f, s.SmokeRate);
     }
 
+    // The engine assembly keeps turning past 90 degrees about x, at least the motor's 360 degrees a second.
+    [Fact]
+    public void EngineAssemblyKeepsTurning()
+    {
+        ChainsawScene s = RunningSaw(1f);
+        for (int i = 0; i < 60; i++)
+        {
+            Quaternion before = s.Saw.EngineRot.localRotation;
+            s.Hold(1);
+            Assert.InRange(Quaternion.Angle(before, s.Saw.EngineRot.localRotation), 360f * Host.FrameTime, 180f);
+        }
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
