@@ -283,6 +283,7 @@ public class MeleeTests
     }
 
     // Vanilla sparks are used when asked, even with a custom prefab; a missing custom clip falls back to the vanilla sound.
+    // Both are silent here, but the clash starts its cooldown: custom sparks asked for right after it do not come.
     [Fact]
     public void MetalClashFallsBackToVanillaEffects()
     {
@@ -290,5 +291,11 @@ public class MeleeTests
         s.Clash.UseVanillaSparks = true;
         s.Clash.CustomClashClips = new AudioClip[] { null };
         Assert.Equal("no sparks, no clash sound", s.Swing(s.Blade, s.Steel, 5f));
+        s.Clash.UseVanillaSparks = false;
+        Host.Collide(s.Blade, s.Steel, new Vector3(-5f, 0f, 0f));
+        Assert.Equal(0, s.Sparks());
+        Host.Frames(8);
+        Host.Collide(s.Blade, s.Steel, new Vector3(-5f, 0f, 0f));
+        Assert.Equal(1, s.Sparks());
     }
 }
