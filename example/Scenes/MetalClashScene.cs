@@ -102,6 +102,9 @@ public class MetalClashScene
         log.WriteLine("Cross-guard hits it at 5 m/s:          {0}", s.Swing(s.Guard, s.Steel, 5f));
         log.WriteLine("Blade hits the wooden post at 5 m/s:   {0}", s.Swing(s.Blade, s.Wood, 5f));
         log.WriteLine("Blade hits the rail (physic material \"Metal_Rail\") at 2 m/s: {0}", s.Swing(s.Blade, s.Rail, 2f));
+        Host.Frames(10);
+        s.Clash.AllowedTargetMatDefs = new MatDef[] { s.Steel.GetComponent<PMat>().MatDef };
+        log.WriteLine("  with only the steel plate's material allowed:               {0}", s.Swing(s.Blade, s.Rail, 2f));
         Host.Frames(90);
         log.WriteLine("One second later: {0} spark object(s) left", s.Sparks());
     }

@@ -268,7 +268,7 @@ public class MetalClashEffect : MonoBehaviour
         if (pmat == null || pmat.MatDef == null)
         {
             // Fallback: Check shared material name of PhysicMaterial as well
-            if (otherCollider.sharedMaterial != null)
+            if (otherCollider.sharedMaterial != null && (AllowedTargetMatDefs == null || AllowedTargetMatDefs.Length == 0))
             {
                 return otherCollider.sharedMaterial.name.IndexOf("Metal", System.StringComparison.OrdinalIgnoreCase) >= 0;
             }
