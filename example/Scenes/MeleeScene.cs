@@ -219,8 +219,8 @@ public class MeleeScene
         s.Take(s.LeftHand, s.Sword);
         log.WriteLine("           left hand takes it:        PoseOverride {0} roll {1:0.0}", Host.Vec(pose.localPosition), Host.Angle(pose.localEulerAngles.z));
         Host.Release(s.LeftHand);
-        Host.Frame();
         s.Take(s.RightHand, s.Sword);
+        log.WriteLine("           right hand takes it from the left hand at once: PoseOverride {0} roll {1:0.0}", Host.Vec(pose.localPosition), Host.Angle(pose.localEulerAngles.z));
 
         s.RightHand.Input.VelAngularLocal = new Vector3(12f, 0f, 0f);
         Host.Frames(6);

@@ -161,7 +161,7 @@ public class MeleeImprovement : MonoBehaviour, IFVRDamageable
     private Vector3 m_rightPose0_Pos = Vector3.zero;
     private Quaternion m_rightPose0_Rot = Quaternion.identity;
     private bool m_hasRightPose0 = false;
-    private bool m_wasHeldLastFrame = false;
+    private FVRViveHand m_handLastFrame = null;
 
     private void Awake()
     {
@@ -309,11 +309,11 @@ public class MeleeImprovement : MonoBehaviour, IFVRDamageable
 
         bool isCurrentlyHeld = m_physObj.IsHeld && m_physObj.m_hand != null;
 
-        if (isCurrentlyHeld && !m_wasHeldLastFrame)
+        if (isCurrentlyHeld && m_physObj.m_hand != m_handLastFrame)
         {
             ApplyHandSpecificPose();
         }
-        m_wasHeldLastFrame = isCurrentlyHeld;
+        m_handLastFrame = isCurrentlyHeld ? m_physObj.m_hand : null;
 
         UpdateHitStop();
 
