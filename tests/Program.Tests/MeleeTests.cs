@@ -25,7 +25,7 @@ public class MeleeTests
         Assert.True(s.Thigh.m_isJointSevered);
         Assert.Equal(Damage.DamageClass.Melee, s.Thigh.m_lastDamage.Class);
         Assert.Equal(800f, s.Thigh.m_lastDamage.Dam_Cutting, 3);
-        Assert.Equal(2.55f * 0.35f, s.Sword.RootRigidbody.velocity.x, 4);
+        Assert.Equal(2.55f, s.Sword.RootRigidbody.velocity.x, 4);
         Assert.Equal(160f, s.RightHand.Vibration.m_frequency);
     }
 

@@ -894,11 +894,11 @@ public class MeleeImprovement : MonoBehaviour, IFVRDamageable
                 directSosigLink.LinkExplodes(Damage.DamageClass.Melee);
             }
 
+            TriggerHitStop(HitStopDuration * 0.7f);
             if (m_cachedRB != null)
             {
                 m_cachedRB.velocity = -col.relativeVelocity * CleaveFollowThroughRatio;
             }
-            TriggerHitStop(HitStopDuration * 0.7f);
             if (EnableDebugLogging)
             {
                 Debug.Log($"[MeleeImprovement] Berserk cleave executed on: {directSosigLink.BodyPart}");
