@@ -49,6 +49,20 @@ public class RackRecoilTests
         Assert.False(s.Pistol.RootRigidbody.isKinematic);
     }
 
+    // A held pistol's grip collider pokes out of the volume while its body stays in: released there, it still locks.
+    [Fact]
+    public void ItemWithAnotherColliderStillInsideStaysTracked()
+    {
+        RackScene s = RackScene.Build();
+        Collider grip = Host.Build("Grip", s.Pistol.transform, new Vector3(0f, -0.1f, 0f)).AddComponent<BoxCollider>();
+        s.GrabAndFrame(s.Hand, s.Pistol);
+        Host.TriggerEnter(s.Volume, grip);
+        s.Carry(s.Hand, s.Volume.transform.TransformPoint(Left), Quaternion.identity);
+        Host.TriggerExit(s.Volume, grip);
+        s.ReleaseAndFrame(s.Hand);
+        Assert.True(s.Pistol.RootRigidbody.isKinematic);
+    }
+
     [Fact]
     public void FrozenItemsRideTheRackIgnoreEachOtherAndStayAfterLeavingTheVolume()
     {

@@ -47,6 +47,9 @@ public class ITR2Rack : MonoBehaviour
     // Tracks the previous held-state of objects to detect the exact frame a player grabs or releases them
     private Dictionary<FVRPhysicalObject, bool> _wasHeldState = new Dictionary<FVRPhysicalObject, bool>();
 
+    // Counts each tracked object's colliders currently inside the rack volume (multi-collider items enter and leave one collider at a time)
+    private Dictionary<FVRPhysicalObject, int> _collidersInside = new Dictionary<FVRPhysicalObject, int>();
+
     // Store original relative transform offsets when objects are frozen
     private class StoredItemTransform
     {
@@ -120,6 +123,7 @@ public class ITR2Rack : MonoBehaviour
                 _frozenObjects.Remove(obj);
                 _wasHeldState.Remove(obj);
                 _storedItemOffsets.Remove(obj);
+                _collidersInside.Remove(obj);
                 continue;
             }
 
@@ -238,6 +242,10 @@ public class ITR2Rack : MonoBehaviour
             return; // Ignore internal rack weapon components passing over their own trigger volume
         }
 
+        int inside;
+        _collidersInside.TryGetValue(physObj, out inside);
+        _collidersInside[physObj] = inside + 1;
+
         // 2. Register into tracking collections
         if (!_trackedObjects.Contains(physObj))
         {
@@ -270,6 +278,12 @@ public class ITR2Rack : MonoBehaviour
 
         if (_trackedObjects.Contains(physObj))
         {
+            // The item is still inside while another of its colliders is
+            if (--_collidersInside[physObj] > 0)
+            {
+                return;
+            }
+
             // We DO NOT remove the object from the tracking lists if it is currently frozen.
             if (_frozenObjects.Contains(physObj))
             {
