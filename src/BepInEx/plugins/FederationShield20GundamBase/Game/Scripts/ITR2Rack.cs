@@ -119,6 +119,12 @@ public class ITR2Rack : MonoBehaviour
             // Clean up the list and dictionaries if the object gets thrown away or destroyed
             if (obj == null || !obj.gameObject.activeInHierarchy)
             {
+                // A frozen item that gets deactivated is released first, so it does not come back locked and non-colliding
+                if (obj != null && _frozenObjects.Contains(obj))
+                {
+                    UnfreezeObject(obj);
+                }
+
                 _trackedObjects.RemoveAt(i);
                 _frozenObjects.Remove(obj);
                 _wasHeldState.Remove(obj);
