@@ -153,6 +153,7 @@ public class RackScene
         Host.Frame();
         log.WriteLine("The magazine despawns: rack tracks {0}, frozen {1}", s.Count("_trackedObjects"), s.Count("_frozenObjects"));
         Object.Destroy(s.RackScript);
+        Host.Frame();
         log.WriteLine("The rack's script is destroyed: pistol kinematic {0}, ignores the rack frame {1}",
             s.Pistol.RootRigidbody.isKinematic, Physics.GetIgnoreCollision(s.Frame, ColliderOf(s.Pistol)));
     }

@@ -165,6 +165,7 @@ public class PistolClosedBoltTests
         HoldOpenMagazineScene s = HoldOpenMagazineScene.Build(false);
         s.Insert(s.Pistol);
         Object.Destroy(s.Magazine.gameObject);
+        Host.Frame();
         Assert.False(s.Pistol.Slide.HasLastRoundSlideHoldOpen);
     }
 

@@ -131,6 +131,7 @@ public class RackRecoilTests
         Assert.Equal(1, s.Count("_frozenObjects"));
 
         Object.Destroy(s.RackScript);
+        Host.Frame();
         Assert.False(s.Pistol.RootRigidbody.isKinematic);
         Assert.False(Physics.GetIgnoreCollision(s.Frame, RackScene.ColliderOf(s.Pistol)));
     }
