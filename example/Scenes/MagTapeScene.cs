@@ -17,7 +17,8 @@ public class MagTapeScene
 
     // The prefab: one magazine (the primary, or the secondary if secondaryIsParent) with the other taped beside it,
     // upside down, as its child; each with its visuals; the fix on its own object, the magazines' relative poses
-    // baked in the editor (its context menu). The magazines' states are as the game spawns them (Locked: in a gun).
+    // baked in the editor (its context menu). The magazines' states are as the game spawns them (Locked: loaded into a gun,
+    // which the game makes its parent).
     public static MagTapeScene Build(bool secondaryIsParent, FVRFireArmMagazine.MagazineState primaryState, FVRFireArmMagazine.MagazineState secondaryState)
     {
         MagTapeScene s = new MagTapeScene();
@@ -30,6 +31,8 @@ public class MagTapeScene
         s.SecondaryVisuals = s.Secondary.transform.Find("SecondaryMagazineVisuals").gameObject;
         s.Primary.State = primaryState;
         s.Secondary.State = secondaryState;
+        foreach (FVRFireArmMagazine m in new[] { s.Primary, s.Secondary })
+            if (m.State == FVRFireArmMagazine.MagazineState.Locked) m.transform.SetParent(new GameObject("Gun").transform, true);
         s.Fix = Host.Build("MagTape", null, Vector3.zero).AddComponent<MagTapeFix>();
         s.Fix.PrimaryMagazine = s.Primary;
         s.Fix.SecondaryMagazine = s.Secondary;
@@ -132,6 +135,10 @@ public class MagTapeScene
         log.WriteLine("  left: in hand {0}", s.Hand.CurrentInteractable.name);
         s.PressTouchpad(Vector2.right);
         log.WriteLine("  right:");
+        s.Report(log);
+        log.WriteLine("Another pair spawns with the secondary locked in a gun (Start):");
+        s = Build(false, FVRFireArmMagazine.MagazineState.Free, FVRFireArmMagazine.MagazineState.Locked);
+        Host.Frame();
         s.Report(log);
     }
 }

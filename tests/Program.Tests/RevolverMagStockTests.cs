@@ -215,6 +215,17 @@ public class RevolverMagStockTests
         Assert.True(s.Taped.RootRigidbody == null);
     }
 
+    // A magazine spawned locked in a gun takes the other one under it, whichever was the prefab's parent.
+    [Theory]
+    [InlineData(false, FVRFireArmMagazine.MagazineState.Free, FVRFireArmMagazine.MagazineState.Locked)]
+    [InlineData(true, FVRFireArmMagazine.MagazineState.Locked, FVRFireArmMagazine.MagazineState.Free)]
+    public void MagazineSpawnedInAGunCarriesTheOtherTaped(bool secondaryIsParent, FVRFireArmMagazine.MagazineState primary, FVRFireArmMagazine.MagazineState secondary)
+    {
+        MagTapeScene s = MagTapeScene.Build(secondaryIsParent, primary, secondary);
+        Host.Frame();
+        Assert.Same(s.Active.transform, s.Taped.transform.parent);
+    }
+
     // Classic controls swap on the touchpad pressed to the right only.
     [Theory]
     [InlineData(1f, true)]
