@@ -95,6 +95,7 @@ public class MagTapeFix : MonoBehaviour
         {
             Log("[MagTapeFix] Primary Magazine spawned in LOCKED state.");
             _attachedMagazine = AttachedMagazine.primary;
+            UsePrimaryAsParent(PrimaryMagazine.transform.parent);
             SecondaryMagazine.StoreAndDestroyRigidbody();
             SecondaryVisuals.transform.SetParent(PrimaryMagazine.transform, true);
             SecondaryMagazine.gameObject.SetActive(false);
@@ -106,6 +107,7 @@ public class MagTapeFix : MonoBehaviour
             Log("[MagTapeFix] Secondary Magazine spawned in LOCKED state.");
             _attachedMagazine = AttachedMagazine.secondary;
             _activeMagazine = ActiveMagazine.secondary;
+            UseSecondaryAsParent(SecondaryMagazine.transform.parent);
             PrimaryMagazine.StoreAndDestroyRigidbody();
             PrimaryVisuals.transform.SetParent(SecondaryMagazine.transform, true);
             PrimaryMagazine.gameObject.SetActive(false);
