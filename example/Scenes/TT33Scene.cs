@@ -187,5 +187,7 @@ public class TT33Scene
         s.Click(); s.Print(log, "click to half-cock");
         s.HalfCock.enabled = false;
         log.WriteLine("Script disabled: safety needs a cocked hammer again: {0}, slide lock {1}", s.Gun.DoesSafetyRequireCockedHammer, s.SlideLocked);
+        s.HalfCock.enabled = true;
+        log.WriteLine("Script enabled again, still half-cocked: safety needs a cocked hammer: {0}, slide lock {1}", s.Gun.DoesSafetyRequireCockedHammer, s.SlideLocked);
     }
 }

@@ -91,6 +91,20 @@ public class TT33HalfCockSafety : MonoBehaviour
         ApplyState(m_currentState, isInit: true);
     }
 
+    private void OnEnable()
+    {
+        // Reapply what OnDisable restored or released
+        if (m_gun != null && m_hasStoredGunSettings)
+        {
+            m_gun.DoesSafetyRequireCockedHammer = false;
+        }
+
+        if (m_currentState == HammerState.HalfCock)
+        {
+            SetInternalSlideLockState(true);
+        }
+    }
+
     private void OnDisable()
     {
         m_stickHoldTimer = 0f;
