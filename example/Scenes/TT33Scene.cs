@@ -61,7 +61,7 @@ public class TT33Scene
         float rear = slide.Point_Slide_Rear.localPosition.z;
         float z = slide.transform.localPosition.z;
         float target;
-        if (Private(gun, "m_isSlideLockMechanismEngaged")) target = fwd;
+        if (Private(gun, "m_isSlideLockMechanismEngaged")) target = z;
         else if (slide.IsHeld) target = Mathf.Clamp(gun.transform.InverseTransformPoint(slide.m_hand.Input.Pos).z, rear, fwd);
         else if (gun.IsSlideCatchEngaged() && z <= rear + 0.001f) target = z;
         else target = Mathf.MoveTowards(z, fwd, SlideSpringSpeed * Host.FrameTime);
