@@ -187,7 +187,9 @@ public class LeverActionRifleHelper : MonoBehaviour
                 {
                     if (handVelocity < MinRackingSpeed || m_firearm.m_rackingDisplacement < 0.005f)
                     {
-                        m_firearm.lastDistanceBetweenGrips = m_firearm.curDistanceBetweenGrips;
+                        // Slow drift moves the rest point; a deliberate pull keeps accumulating from it
+                        if (handVelocity < MinRackingSpeed || m_firearm.m_rackingDisplacement <= 0f)
+                            m_firearm.lastDistanceBetweenGrips = m_firearm.curDistanceBetweenGrips;
                         m_firearm.m_rackingDisplacement = 0f;
                         m_firearm.m_tarLeverRot = m_firearm.LeverAngleRange.y;
                         m_firearm.m_curLeverRot = m_firearm.LeverAngleRange.y;

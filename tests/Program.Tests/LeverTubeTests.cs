@@ -98,6 +98,7 @@ public class LeverTubeTests
     [InlineData(10, 0.001f, 0f)]
     [InlineData(1, 0.004f, 0f)]
     [InlineData(1, 0.008f, -20.923f)]
+    [InlineData(3, 0.003f, -23.538f)]
     public void GateHoldsTheLeverAgainstSlowOrTinyMoves(int steps, float step, float target)
     {
         LeverActionScene s = LeverActionScene.Build();
