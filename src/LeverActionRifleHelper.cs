@@ -129,7 +129,7 @@ public class LeverActionRifleHelper : MonoBehaviour
         m_firearm.m_leverRotSpeed = CustomLeverRotSpeed;
         m_lastLeverPos = m_firearm.m_curLeverPos;
 
-        m_isSafetyEngaged = StartsSafe;
+        m_isSafetyEngaged = HasSafetyLatch && StartsSafe;
 
         // Initialize starting positions/rotations
         if (SafetyLatch != null)
