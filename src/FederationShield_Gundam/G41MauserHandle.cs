@@ -348,10 +348,12 @@ public class G41MauserHandle : FVRInteractiveObject
         // it rotates downward and snaps back to the MinRot battery position.
         if (Mathf.Abs(m_currentZ - forwardZ) < 0.005f && m_rotAngle < 25.0f)
         {
+            bool wasTurnedUp = m_handleRotState != 0;
             m_rotAngle = MinRot;
             BoltActionHandle.localEulerAngles = new Vector3(0f, 0f, m_rotAngle);
             m_handleRotState = 0;
             m_lastHandleRotState = 0;
+            m_wasCockedOnOpen = false;
 
             if (UsesHandleLockLatch && HandleLatchVisual != null && Weapon != null)
             {
@@ -366,7 +368,8 @@ public class G41MauserHandle : FVRInteractiveObject
                 Bolt.m_isBoltLocked = false;
             }
 
-            Weapon.PlayAudioEvent(FirearmAudioEventType.HandleDown, 1.0f);
+            if (wasTurnedUp)
+                Weapon.PlayAudioEvent(FirearmAudioEventType.HandleDown, 1.0f);
         }
     }
 
