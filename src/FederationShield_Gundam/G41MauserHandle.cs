@@ -130,7 +130,7 @@ public class G41MauserHandle : FVRInteractiveObject
         m_lastLoggedModeState = -1;
         m_isLatchDisengaged = false;
         m_hasExtractedAtRear = false;
-        m_hasStartedChambering = false;
+        m_hasStartedChambering = true; // the next round is stripped on the forward stroke, once the bolt was at the rear
         m_hasChamberedAtForward = false;
         m_isBoltCatchLocked = false;
 
