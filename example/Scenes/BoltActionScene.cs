@@ -1,5 +1,6 @@
 // The bolt-action rifle that PushFeedBoltAction and AdvanceInternalMagazineLoading sit on, with the game's
 // bolt that turns and slides with the left hand, and the rounds both scenes (and the G41's) hand about.
+using System.Collections.Generic;
 using FistVR;
 using UnityEngine;
 
@@ -92,6 +93,7 @@ public class BoltActionScene
         Host.MoveHand(BoltHand, Rifle.transform.TransformPoint(knob + new Vector3(0f, 0f, -lerp * BoltTravel)));
         if (Handle.m_hand == BoltHand) BoltFollowsHand();
         Host.Frame();
+        NewestRound(); // a round this frame let loose is seen now, after the older ones
     }
 
     // Opens the bolt from closed: the knob turned up over 4 frames, then pulled back over 5.
@@ -141,10 +143,14 @@ public class BoltActionScene
         }
     }
 
+    // The rounds in the order they were first seen: the object search has no creation order.
+    static readonly List<FVRFireArmRound> s_seen = new List<FVRFireArmRound>();
+
     // The newest round lying in the world (ejected, dropped or left loose), or null.
     public static FVRFireArmRound NewestRound()
     {
-        FVRFireArmRound[] all = Object.FindObjectsOfType<FVRFireArmRound>();
-        return all.Length > 0 ? all[all.Length - 1] : null;
+        s_seen.RemoveAll(r => r == null || !r.gameObject.activeInHierarchy);
+        foreach (FVRFireArmRound r in Object.FindObjectsOfType<FVRFireArmRound>()) if (!s_seen.Contains(r)) s_seen.Add(r);
+        return s_seen.Count > 0 ? s_seen[s_seen.Count - 1] : null;
     }
 }
