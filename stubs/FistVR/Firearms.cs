@@ -111,7 +111,11 @@ namespace FistVR
         public bool IsSpent;
         public List<ProxyRound> ProxyRounds = new List<ProxyRound>();
 
-        public void CycleToProxy(bool forward, bool destroyThisRound) { }
+        // Cycling forward brings the next palmed round into the hand: one proxy round comes off the stack.
+        public void CycleToProxy(bool forward, bool flag)
+        {
+            if (forward && ProxyRounds.Count > 0) ProxyRounds.RemoveAt(0);
+        }
     }
 
     public class FVRFirearmMovingProxyRound : MonoBehaviour
