@@ -335,7 +335,8 @@ public class AdvanceInternalMagazineLoading : MonoBehaviour
         FVRViveHand hand = round.m_hand;
 
         // Cycle away proxy rounds if present
-        if (round.ProxyRounds.Count > 0)
+        bool hasProxy = round.ProxyRounds.Count > 0;
+        if (hasProxy)
         {
             round.CycleToProxy(true, false);
         }
@@ -359,9 +360,12 @@ public class AdvanceInternalMagazineLoading : MonoBehaviour
             hand.Buzz(hand.Buzzer.Buzz_BeginInteraction);
         }
 
-        // Release interactions and destroy original round
-        round.ForceBreakInteraction();
-        Destroy(round.gameObject);
+        // Release interactions and destroy original round, unless it is now the next palmed round, still in the hand
+        if (!hasProxy)
+        {
+            round.ForceBreakInteraction();
+            Destroy(round.gameObject);
+        }
 
         if (Debug) UnityEngine.Debug.Log($"[AdvanceInternalMag] Round seated successfully. Magazine count: {InternalMagazine.m_numRounds}/{InternalMagazine.m_capacity}");
     }

@@ -103,5 +103,12 @@ public class InternalMagazineScene : BoltActionScene
         for (int i = 4; i >= 0; i--) s.WorkBolt(60f, 0.2f * i);
         log.WriteLine("  chambered {0}, magazine {1}", s.Rifle.Chamber.IsFull, s.Magazine.m_numRounds);
         s.PullBolt(log, 0.2f);
+
+        log.WriteLine("A stack of three palmed rounds pressed into the well:");
+        FVRFireArmRound palmed = NewRound(Caliber);
+        palmed.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        palmed.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        s.PushRound(palmed, 0.014f);
+        log.WriteLine("  magazine {0}/{1}, rounds left in the hand {2}", s.Magazine.m_numRounds, s.Magazine.m_capacity, palmed == null ? 0 : 1 + palmed.ProxyRounds.Count);
     }
 }

@@ -231,6 +231,20 @@ public class BoltActionTests
         Assert.Equal(5, s.Magazine.m_numRounds);
     }
 
+    [Fact]
+    public void InternalMagazineSeatsAPalmedStackRoundByRound()
+    {
+        InternalMagazineScene s = InternalMagazineScene.Build(false);
+        s.OpenBolt();
+        FVRFireArmRound round = InternalMagazineScene.NewRound(BoltActionScene.Caliber);
+        round.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        Assert.Equal(-1f, s.PushRound(round, 0.014f));
+        Assert.True(round.IsHeld);
+        Assert.Equal(1, s.Magazine.m_numRounds);
+        Assert.True(s.PushRound(round, 0.014f) > 0f);
+        Assert.Equal(2, s.Magazine.m_numRounds);
+    }
+
     [Theory]
     [InlineData(0, 0.006f, false)]
     [InlineData(4, 0.010f, false)]
