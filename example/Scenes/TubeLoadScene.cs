@@ -164,6 +164,18 @@ public class TubeLoadScene
         log.WriteLine("  forward, 0.14 s later: carrier {0:0.0} deg", s.CarrierAngle);
         s.Frames(14);
         log.WriteLine("  0.3 s later:  carrier {0:0.0} deg", s.CarrierAngle);
+
+        log.WriteLine("A stack of three palmed shells slid in, a shell a stroke:");
+        shell = s.PickShell();
+        shell.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        shell.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        for (int i = 1; i <= 3; i++)
+        {
+            s.MoveOffHand(new Vector3(0.02f, -0.03f, -0.01f));
+            s.Frames(15);
+            s.MoveOffHand(new Vector3(0f, 0f, 0.08f));
+            log.WriteLine("  stroke {0}: tube {1}, shells left in the hand {2}", i, s.Tube.m_numRounds, shell == null ? 0 : 1 + shell.ProxyRounds.Count);
+        }
     }
 
     public void Frames(int n)

@@ -194,6 +194,23 @@ public class LeverTubeTests
         Assert.False(s.Tube.IsDropInLoadable);
     }
 
+    [Fact]
+    public void PalmedShellsStayInTheHandAndGoInOneBySlide()
+    {
+        TubeLoadScene s = TubeLoadScene.Build();
+        FVRFireArmRound shell = s.PickShell();
+        shell.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        s.MoveOffHand(NearPort);
+        s.MoveOffHand(new Vector3(0f, 0f, 0.08f));
+        Assert.Equal(1, s.Tube.m_numRounds);
+        Assert.True(shell != null && s.OffHand.CurrentInteractable == shell);
+        Assert.Equal("Default", TubeLoadScene.Layer(shell));
+        for (int i = 0; i < 15; i++) s.MoveOffHand(NearPort);
+        s.MoveOffHand(new Vector3(0f, 0f, 0.08f));
+        Assert.True(shell == null);
+        Assert.Equal(2, s.Tube.m_numRounds);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

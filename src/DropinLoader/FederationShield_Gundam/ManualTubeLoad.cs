@@ -276,12 +276,16 @@ public class ManualTubeLoad : FVRInteractiveObject
 
                         m_magazine.AddRound(m_loadingRound, true, true, false);
 
-                        if (m_loadingRound.ProxyRounds != null && m_loadingRound.ProxyRounds.Count > 0)
+                        bool hasProxy = m_loadingRound.ProxyRounds != null && m_loadingRound.ProxyRounds.Count > 0;
+                        if (hasProxy)
                         {
                             m_loadingRound.CycleToProxy(true, false);
+                            m_loadingRound.SetAllCollidersToLayer(false, "Default");
                         }
-
-                        Destroy(m_loadingRound.gameObject);
+                        else
+                        {
+                            Destroy(m_loadingRound.gameObject);
+                        }
 
                         m_loadingRound = null;
                         m_loadingHand = null;
