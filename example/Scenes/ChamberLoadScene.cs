@@ -197,6 +197,15 @@ public class ChamberLoadScene
             s.Shuck(3f, 1);
             if (!s.Chamber.IsFull) log.WriteLine("  an unfired round at 3 m/s: out after {0} frames", i);
         }
+
+        log.WriteLine("A stack of two palmed rounds held 9 cm behind the seat for three frames (the loader's log on), then guided in:");
+        FVRFireArmRound palmed = s.PickRound();
+        palmed.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        s.Loader.debug = true;
+        for (int i = 0; i < 3; i++) s.MoveOffHand(new Vector3(0f, 0f, -0.09f));
+        s.Loader.debug = false;
+        foreach (Vector3 p in LoadPath) s.MoveOffHand(p);
+        log.WriteLine("  chamber full {0}, hand holds {1}, rounds left in it {2}", s.Chamber.IsFull, s.Held(), palmed == null ? 0 : 1 + palmed.ProxyRounds.Count);
     }
 
     string LooseRoundText()

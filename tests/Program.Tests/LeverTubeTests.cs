@@ -282,6 +282,21 @@ public class LeverTubeTests
         Assert.True(s.OffHand.CurrentInteractable == null);
     }
 
+    [Fact]
+    public void PalmedRoundsStayInTheHandWhenOneIsChambered()
+    {
+        ChamberLoadScene s = ChamberLoadScene.Build();
+        FVRFireArmRound round = s.PickRound();
+        round.ProxyRounds.Add(new FVRFireArmRound.ProxyRound());
+        foreach (Vector3 p in ChamberLoadScene.LoadPath) s.MoveOffHand(p);
+        Assert.True(s.Chamber.IsFull);
+        Assert.True(round != null && s.OffHand.CurrentInteractable == round);
+        s.Chamber.SetRound(null);
+        foreach (Vector3 p in ChamberLoadScene.LoadPath) s.MoveOffHand(p);
+        Assert.True(s.Chamber.IsFull);
+        Assert.True(round == null);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

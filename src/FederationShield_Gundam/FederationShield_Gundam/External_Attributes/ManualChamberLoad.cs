@@ -96,16 +96,22 @@ public class ManualChamberLoad : FVRInteractiveObject
             {
                 PlaySound(AudEvent_ShellIn);
 
-                if (m_loadingRound.ProxyRounds != null && m_loadingRound.ProxyRounds.Count > 0)
+                bool hasProxy = m_loadingRound.ProxyRounds != null && m_loadingRound.ProxyRounds.Count > 0;
+                if (hasProxy)
                 {
                     m_loadingRound.CycleToProxy(true, false);
                 }
-
-                m_loadingRound.ForceBreakInteraction();
+                else
+                {
+                    m_loadingRound.ForceBreakInteraction();
+                }
 
                 chamber.SetRound(m_loadingRound, false);
 
-                Destroy(m_loadingRound.gameObject);
+                if (!hasProxy)
+                {
+                    Destroy(m_loadingRound.gameObject);
+                }
                 m_loadingRound = null;
 
                 if (debug) Debug.Log("ManualChamberLoad: Round successfully seated with palming preserved.");
