@@ -297,6 +297,20 @@ public class LeverTubeTests
         Assert.True(round == null);
     }
 
+    [Fact]
+    public void RoundHeldFarBehindTheChamberDoesNotStartALoadEachFrame()
+    {
+        ChamberLoadScene s = ChamberLoadScene.Build();
+        s.Loader.debug = true;
+        s.PickRound();
+        System.IO.StringWriter log = new System.IO.StringWriter();
+        System.IO.TextWriter console = System.Console.Out;
+        System.Console.SetOut(log);
+        for (int i = 0; i < 3; i++) s.MoveOffHand(new Vector3(0f, 0f, -0.09f));
+        System.Console.SetOut(console);
+        Assert.DoesNotContain("Loading aborted", log.ToString());
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

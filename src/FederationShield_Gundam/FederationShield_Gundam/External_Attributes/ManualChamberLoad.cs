@@ -237,7 +237,7 @@ public class ManualChamberLoad : FVRInteractiveObject
         if (round != null && round.IsHeld && round.RoundType == chamber.RoundType)
         {
             Vector3 localRoundPos = ChamberSeatedPoint.InverseTransformPoint(round.transform.position);
-            if (localRoundPos.z >= extractThreshold)
+            if (localRoundPos.z >= extractThreshold || localRoundPos.z < (extractThreshold * 1.5f))
             {
                 return;
             }
