@@ -324,7 +324,10 @@ public class AdvanceInternalMagazineLoading : MonoBehaviour
     private void OnTriggerExit(Collider other)
     {
         // Reset seating lock when the round is withdrawn from the trigger zone
-        m_requiresStrokeReset = false;
+        if (other.GetComponentInParent<FVRFireArmRound>() != null)
+        {
+            m_requiresStrokeReset = false;
+        }
     }
 
     private void SeatRoundIntoMagazine(FVRFireArmRound round)
