@@ -228,11 +228,6 @@ public class TopBreakRevolverHelper : MonoBehaviour
             m_isCamTripped = false;
         }
         
-        if (ExtractorStar == null)
-        {
-            return;
-        }
-
         if (m_currentAngle >= CamTripAngle && !m_isCamTripped)
         {
             m_isCamTripped = true;
@@ -242,6 +237,11 @@ public class TopBreakRevolverHelper : MonoBehaviour
             PlayAudio(ExtractorSnapClip, 0.9f);
             BuzzHand(m_revolver.m_hand, 0.35f);
             BuzzHand(m_grippingHand, 0.35f);
+        }
+
+        if (ExtractorStar == null)
+        {
+            return;
         }
 
         Vector3 starPos = ExtractorStar.localPosition;

@@ -289,6 +289,16 @@ public class BreakActionTests
     }
 
     [Fact]
+    public void TopBreakWithoutAStarStillEjectsTheSpentCases()
+    {
+        TopBreakRevolverScene s = GrippedRevolver();
+        s.Helper.ExtractorStar = null;
+        s.PressRelease();
+        s.SwingHandTo(40f);
+        Assert.Equal("---LLL", s.Chambers);
+    }
+
+    [Fact]
     public void TopBreakStarTripsOnceAndRearmsBelowTheResetAngle()
     {
         TopBreakRevolverScene s = GrippedRevolver();
