@@ -67,6 +67,7 @@ public class TopBreakRevolverHelper : MonoBehaviour
     private FVRViveHand m_grippingHand;
     private float m_currentAngle = 0f;
     private bool m_isCamTripped = false;
+    private bool m_hasOpened = false;
     private float m_starReturnTimer = 0f;
     private AudioSource m_audioSource;
 
@@ -148,8 +149,12 @@ public class TopBreakRevolverHelper : MonoBehaviour
                 Vector3 projectedVec = Vector3.ProjectOnPlane(worldVec, m_revolver.transform.right);
                 float calculatedAngle = CalculateSignedAngle(m_revolver.transform.forward, projectedVec, m_revolver.transform.right);
                 calculatedAngle = Mathf.Clamp(calculatedAngle, 0f, MaxBreakAngle);
+                if (calculatedAngle > (LockSnapThreshold * 1.5f))
+                {
+                    m_hasOpened = true;
+                }
                 
-                if (calculatedAngle <= LockSnapThreshold && m_currentAngle > (LockSnapThreshold * 1.5f))
+                if (calculatedAngle <= LockSnapThreshold && m_hasOpened)
                 {
                     LockHinge();
                     return;
@@ -159,8 +164,9 @@ public class TopBreakRevolverHelper : MonoBehaviour
             }
             else
             {
+                float lastAngle = m_currentAngle;
                 ReadNativeAngle();
-                if (m_currentAngle <= 1.0f)
+                if (m_currentAngle <= 1.0f && lastAngle > 1.0f)
                 {
                     LockHinge();
                     return;
@@ -201,6 +207,7 @@ public class TopBreakRevolverHelper : MonoBehaviour
     private void UnlockHinge()
     {
         SetCylinderArmLocked(false);
+        m_hasOpened = false;
     }
 
     private void LockHinge()

@@ -195,5 +195,20 @@ public class TopBreakRevolverScene
         Host.Frame();
         log.WriteLine("The left hand drifts 0.5 m away: grip held {0}; left to itself, gravity closes the barrel:", s.Grip.IsHeld);
         s.FallShut(log, 200, 15);
+
+        Host.Grab(s.OffHand, s.Grip);
+        s.Helper.ExtractorStar = null;
+        foreach (FVRFireArmChamber c in s.Gun.Chambers) { c.Autochamber(FireArmRoundClass.FMJ); c.IsSpent = true; }
+        s.PressRelease();
+        s.SwingHandTo(45f);
+        log.WriteLine("Without the (optional) extractor star, six fired cases; released, the left hand breaks it past the cam: {0}", s.State);
+        s.SwingHandTo(0f, 1f);
+        log.WriteLine("The left hand closes it slowly, 1 deg a frame: {0}", s.State);
+        Host.Release(s.OffHand);
+        Host.Frame();
+        s.PointGun(60f);
+        s.PressRelease();
+        log.WriteLine("The left hand lets go, the muzzle raised 60 deg; the gun hand presses the release: {0}", s.State);
+        s.FallShut(log, 30, 15);
     }
 }

@@ -261,15 +261,16 @@ public class BreakActionTests
         Assert.Equal(locked, s.Gun.isCylinderArmLocked);
     }
 
-    // Pushed shut, it locks only when the last frame's angle was above 1.5 x LockSnapThreshold (a push, not a creep).
+    // Pushed shut, fast or slow, it locks once it was open past 1.5 x LockSnapThreshold; barely cracked open, it does not.
     [Theory]
-    [InlineData(5f, true)]
-    [InlineData(1f, false)]
-    public void TopBreakLocksWhenPushedShut(float degPerFrame, bool locked)
+    [InlineData(30f, 5f, true)]
+    [InlineData(30f, 1f, true)]
+    [InlineData(3f, 1f, false)]
+    public void TopBreakLocksWhenPushedShut(float openedTo, float degPerFrame, bool locked)
     {
         TopBreakRevolverScene s = GrippedRevolver();
         s.PressRelease();
-        s.SwingHandTo(30f);
+        s.SwingHandTo(openedTo);
         s.SwingHandTo(0f, degPerFrame);
         Assert.Equal(locked, s.Gun.isCylinderArmLocked);
     }
@@ -296,6 +297,22 @@ public class BreakActionTests
         s.PressRelease();
         s.SwingHandTo(40f);
         Assert.Equal("---LLL", s.Chambers);
+    }
+
+    // The release alone, no hand on the barrel: raised, the barrel falls open; lowered, it falls shut and locks.
+    [Fact]
+    public void TopBreakReleaseAloneLetsTheBarrelFallOpen()
+    {
+        TopBreakRevolverScene s = TopBreakRevolverScene.Build();
+        Host.Frame();
+        s.PointGun(60f);
+        s.PressRelease();
+        s.FallShut(TextWriter.Null, 30, 30);
+        Assert.False(s.Gun.isCylinderArmLocked);
+        Assert.InRange(s.ArmAngle, 20f, 61f);
+        s.PointGun(0f);
+        s.FallShut(TextWriter.Null, 200, 200);
+        Assert.True(s.Gun.isCylinderArmLocked);
     }
 
     [Fact]
