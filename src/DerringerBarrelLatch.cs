@@ -225,7 +225,7 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             }
         }
 
-        if (Mathf.Abs(swingAngle) > Mathf.Abs(deltaAngle) * ArmLatchThreshold)
+        if (Mathf.Abs(swingAngle) > Mathf.Abs(deltaAngle) * (1f - ArmLatchThreshold))
         {
             m_hasOpened = true;
         }
