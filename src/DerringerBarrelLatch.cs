@@ -130,6 +130,10 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         {
             SimulateKinematicPhysics();
         }
+        else if (TargetDerringer.m_hand != null)
+        {
+            m_lastHandVel = TargetDerringer.m_hand.Input.VelLinearWorld;
+        }
     }
 
     private void SimulateKinematicPhysics()
