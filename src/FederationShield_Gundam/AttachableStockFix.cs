@@ -2,7 +2,6 @@ using UnityEngine;
 using FistVR;
 
 // ==============================================================================
-// COMPONENT 1: AttachableStockFix
 // Automatically restores base stock behavior after mounted attachable stocks are removed.
 // ==============================================================================
 public class AttachableStockFix : MonoBehaviour

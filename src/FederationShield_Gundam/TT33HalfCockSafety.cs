@@ -4,7 +4,6 @@ using UnityEngine;
 using FistVR;
 
 // ==============================================================================
-// COMPONENT 2: TT33HalfCockSafety
 // Half-cock hammer notch for handguns, using reflection to drive private hammer
 // and slide lock state.
 // ==============================================================================

@@ -101,10 +101,10 @@ public class QuickBeltAreaVaultFixer : MonoBehaviour
                 FVRQuickBeltSlot slot = brokenSlots[i];
                 FVRPhysicalObject currentObj = slot.CurObject;
 
-                // --- PATCH A: SYNC THE DICTIONARY ---
+                // Sync the dictionary with the slot
                 _subQBSlotsDict[slot] = currentObj;
 
-                // --- PATCH B: OPTIONAL ANTI-GLITCH SNAP ---
+                // Optionally snap the object onto its slot
                 if (snapObjectsOnLoad && currentObj != null)
                 {
                     currentObj.transform.position = slot.transform.position;
