@@ -19,10 +19,10 @@ public class ManualChamberLoad : FVRInteractiveObject
     // Optional reference to the chamber's built-in collider; disabled on awake to prevent overlapping interactions.
     public Collider vanillaChamberCollider;
 
-    public FistVR.AudioEvent AudEvent_ShellInStart;
-    public FistVR.AudioEvent AudEvent_ShellIn;
-    public FistVR.AudioEvent AudEvent_ShellOutStart;
-    public FistVR.AudioEvent AudEvent_ShellOut;
+    public AudioEvent AudEvent_ShellInStart;
+    public AudioEvent AudEvent_ShellIn;
+    public AudioEvent AudEvent_ShellOutStart;
+    public AudioEvent AudEvent_ShellOut;
 
     public bool debug = false;
 
@@ -141,9 +141,9 @@ public class ManualChamberLoad : FVRInteractiveObject
             }
 
             Vector3 localHandPos = ChamberSeatedPoint.InverseTransformPoint(m_hand.transform.position);
-            float targetF = localHandPos.z + m_roundHandOffsetZ;
+            float targetRoundZ = localHandPos.z + m_roundHandOffsetZ;
 
-            if (targetF <= extractThreshold)
+            if (targetRoundZ <= extractThreshold)
             {
                 PlaySound(AudEvent_ShellOut);
 
@@ -163,11 +163,11 @@ public class ManualChamberLoad : FVRInteractiveObject
             }
             else
             {
-                float shownF = Mathf.Clamp(targetF, extractThreshold, 0f);
+                float shownRoundZ = Mathf.Clamp(targetRoundZ, extractThreshold, 0f);
 
                 if (chamber.ProxyRound != null)
                 {
-                    chamber.ProxyRound.localPosition = new Vector3(0f, 0f, shownF);
+                    chamber.ProxyRound.localPosition = new Vector3(0f, 0f, shownRoundZ);
                 }
             }
         }
@@ -292,7 +292,7 @@ public class ManualChamberLoad : FVRInteractiveObject
         }
     }
 
-    private void PlaySound(FistVR.AudioEvent aud)
+    private void PlaySound(AudioEvent aud)
     {
         if (aud != null)
         {
@@ -302,7 +302,7 @@ public class ManualChamberLoad : FVRInteractiveObject
             }
             else
             {
-                FistVR.SM.PlayCoreSound(FistVR.FVRPooledAudioType.GeneralFirearmAudio, aud, transform.position);
+                SM.PlayCoreSound(FVRPooledAudioType.GeneralFirearmAudio, aud, transform.position);
             }
         }
     }
