@@ -131,8 +131,8 @@ public class MarsPistolController : MonoBehaviour
         }
 
         // Current Slide Z
-        float t = Slide.transform.localPosition.z;
-        float slideProgress = Mathf.InverseLerp(_slideZ_forward, _slideZ_rear, t);
+        float slideZ = Slide.transform.localPosition.z;
+        float slideProgress = Mathf.InverseLerp(_slideZ_forward, _slideZ_rear, slideZ);
 
         switch (_currentState)
         {
@@ -247,8 +247,8 @@ public class MarsPistolController : MonoBehaviour
         if (_cachedProxy == null || !_cachedProxy.IsFull || _cachedProxy.ProxyRound == null)
             return;
 
-        float t = Slide.transform.localPosition.z;
-        float slideProgress = Mathf.InverseLerp(_slideZ_forward, _slideZ_rear, t);
+        float slideZ = Slide.transform.localPosition.z;
+        float slideProgress = Mathf.InverseLerp(_slideZ_forward, _slideZ_rear, slideZ);
 
         switch (_currentState)
         {
