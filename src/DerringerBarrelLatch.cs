@@ -71,8 +71,8 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             float deltaAngle = TargetDerringer.HingeValues.y - TargetDerringer.HingeValues.x;
             Vector3 axis = GetAxisVector(TargetDerringer.Hinge_Axis);
             Quaternion rot = Quaternion.AngleAxis(deltaAngle, axis);
-            Vector3 delta = TargetDerringer.Hinge.localPosition;
-            m_openLocalPos = delta + (rot * (m_closedLocalPos - delta));
+            Vector3 pivot = TargetDerringer.Hinge.localPosition;
+            m_openLocalPos = pivot + (rot * (m_closedLocalPos - pivot));
 
             Vector3 closingVector = m_closedLocalPos - m_openLocalPos;
             m_travelDist = closingVector.magnitude;
@@ -151,8 +151,8 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         Quaternion rot = Quaternion.AngleAxis(swingAngle, worldAxis);
         Vector3 barrelForward = rot * TargetDerringer.transform.forward;
 
-        Vector3 dragDir = Vector3.Cross(barrelForward, Vector3.down);
-        float gravityTorque = Vector3.Dot(worldAxis, dragDir) * Mathf.Sign(deltaAngle);
+        Vector3 gravityDir = Vector3.Cross(barrelForward, Vector3.down);
+        float gravityTorque = Vector3.Dot(worldAxis, gravityDir) * Mathf.Sign(deltaAngle);
 
         float manualTorque = 0f;
         float handFlickTorque = 0f;
@@ -164,8 +164,8 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             Vector3 accel = (handVel - m_lastHandVel) / dt;
             m_lastHandVel = handVel;
 
-            Vector3 accelDrag = Vector3.Cross(barrelForward, -accel);
-            manualTorque = Vector3.Dot(worldAxis, accelDrag) * Mathf.Sign(deltaAngle);
+            Vector3 torqueDir = Vector3.Cross(barrelForward, -accel);
+            manualTorque = Vector3.Dot(worldAxis, torqueDir) * Mathf.Sign(deltaAngle);
 
             handFlickTorque = -Vector3.Dot(worldAxis, handAngVel) * Mathf.Sign(deltaAngle);
         }
@@ -234,12 +234,12 @@ public class DerringerBarrelLatch : FVRAlternateGrip
             m_hasOpened = true;
         }
 
-        float idleLerp = Mathf.Clamp01(swingAngle / deltaAngle);
-        TargetDerringer.m_hingeLerp = idleLerp;
+        float hingeLerp = Mathf.Clamp01(swingAngle / deltaAngle);
+        TargetDerringer.m_hingeLerp = hingeLerp;
 
         SetChambersAccessible(true);
         TargetDerringer.SetAnimatedComponent(TargetDerringer.Hinge, m_currentAngle, TargetDerringer.Hinge_InterpStyle, TargetDerringer.Hinge_Axis);
-        UpdateSecondaryComponents(idleLerp);
+        UpdateSecondaryComponents(hingeLerp);
         CheckAutoEjection();
     }
 
@@ -336,9 +336,9 @@ public class DerringerBarrelLatch : FVRAlternateGrip
 
         Vector3 deltaFromOpen = handPosLocal - m_openLocalPos;
         float projectedDist = Vector3.Dot(deltaFromOpen, m_closingDir);
-        float backboneLerp = Mathf.Clamp01(projectedDist / m_travelDist);
+        float closingLerp = Mathf.Clamp01(projectedDist / m_travelDist);
 
-        if (backboneLerp <= ArmLatchThreshold)
+        if (closingLerp <= ArmLatchThreshold)
         {
             m_hasOpened = true;
         }
@@ -346,17 +346,17 @@ public class DerringerBarrelLatch : FVRAlternateGrip
         Vector3 velocityLocal = parent.InverseTransformDirection(hand.Input.VelLinearWorld);
         float closingVelocity = Vector3.Dot(velocityLocal, m_closingDir);
 
-        m_currentAngle = Mathf.Lerp(TargetDerringer.HingeValues.y, TargetDerringer.HingeValues.x, backboneLerp);
+        m_currentAngle = Mathf.Lerp(TargetDerringer.HingeValues.y, TargetDerringer.HingeValues.x, closingLerp);
         m_angularVelocity = 0f;
 
-        float lerp = 1.0f - backboneLerp;
+        float lerp = 1.0f - closingLerp;
         TargetDerringer.m_hingeLerp = lerp;
 
         TargetDerringer.SetAnimatedComponent(TargetDerringer.Hinge, m_currentAngle, TargetDerringer.Hinge_InterpStyle, TargetDerringer.Hinge_Axis);
         UpdateSecondaryComponents(lerp);
         CheckAutoEjection();
 
-        if (m_hasOpened && (backboneLerp >= SnapThreshold || (closingVelocity >= SnapVelocityThreshold && backboneLerp > 0.15f)))
+        if (m_hasOpened && (closingLerp >= SnapThreshold || (closingVelocity >= SnapVelocityThreshold && closingLerp > 0.15f)))
         {
             SnapShutFromPhysics();
             hand.Buzz(hand.Buzzer.Buzz_BeginInteraction);
