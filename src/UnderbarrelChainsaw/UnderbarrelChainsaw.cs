@@ -53,7 +53,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
     public float BaseCuttingDamage = 250f;
 
     private int framesTilFlash;
-    private float TimeSinceDamageDealing = 0.2f;
+    private float TimeTilDamageDealing = 0.2f;
     private List<IFVRDamageable> DamageablesToDo = new List<IFVRDamageable>();
 
     // Lodge (fixed joint) state management
@@ -116,13 +116,13 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
         base.FVRUpdate();
 
         // Check if mounted on a firearm whose alt grip was last grabbed on this interface and is held
-        bool isAttachedToGL = false;
+        bool isRunFromAltGrip = false;
         if (curMount != null && curMount.Parent is FVRFireArm parentFA)
         {
-            UnderbarrelChainsawInterface interface_chainsaw = AttachmentInterface as UnderbarrelChainsawInterface;
-            if (parentFA.AltGrip != null && parentFA.AltGrip.LastGrabbedInGrip == interface_chainsaw && parentFA.AltGrip.IsHeld)
+            UnderbarrelChainsawInterface chainsawInterface = AttachmentInterface as UnderbarrelChainsawInterface;
+            if (parentFA.AltGrip != null && parentFA.AltGrip.LastGrabbedInGrip == chainsawInterface && parentFA.AltGrip.IsHeld)
             {
-                isAttachedToGL = true;
+                isRunFromAltGrip = true;
                 m_isRunning = true;
                 if (parentFA.AltGrip.m_hand != null)
                 {
@@ -132,7 +132,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
         }
 
         // Directly held motor control update
-        if (!isAttachedToGL)
+        if (!isRunFromAltGrip)
         {
             if (IsHeld && m_hand != null)
             {
@@ -181,9 +181,9 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
         }
         
         // Periodic blade overlap sweep and damage queuing
-        if (TimeSinceDamageDealing > 0f)
+        if (TimeTilDamageDealing > 0f)
         {
-            TimeSinceDamageDealing -= Time.deltaTime;
+            TimeTilDamageDealing -= Time.deltaTime;
         }
         else
         {
@@ -206,22 +206,22 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
                         if (col == null || m_bladeCols.Contains(col) || col.transform.root == transform.root) continue;
 
                         // Closest point on the collider to the blade center
-                        Vector3 p = col.ClosestPoint(midpt);
+                        Vector3 hitPoint = col.ClosestPoint(midpt);
 
                         // Emit sparks and trigger frame-throttled muzzle flash on the first two contacts
                         if (hitSparksEmitted < 2)
                         {
                             m_timeSinceCollision = 0f;
                             hitSparksEmitted++;
-                            Vector3 clp = GetClosestValidPoint(BladePoint1.position, BladePoint2.position, p);
-                            Vector3 clp2 = p - clp;
-                            clp2 = Vector3.ClampMagnitude(clp2, 0.04f);
-                            Vector3 pos = clp + clp2;
+                            Vector3 bladePoint = GetClosestValidPoint(BladePoint1.position, BladePoint2.position, hitPoint);
+                            Vector3 sparkOffset = hitPoint - bladePoint;
+                            sparkOffset = Vector3.ClampMagnitude(sparkOffset, 0.04f);
+                            Vector3 pos = bladePoint + sparkOffset;
 
                             emitParams.position = pos;
-                            Vector3 spawnVelocity = (Vector3.Cross(clp2.normalized, transform.right) * UnityEngine.Random.Range(1f, 10f));
+                            Vector3 spawnVelocity = (Vector3.Cross(sparkOffset.normalized, transform.right) * UnityEngine.Random.Range(1f, 10f));
                             spawnVelocity += UnityEngine.Random.onUnitSphere * 3f;
-                            spawnVelocity += clp2 * 2f;
+                            spawnVelocity += sparkOffset * 2f;
                             emitParams.velocity = spawnVelocity;
 
                             if (Sparks != null)
@@ -232,7 +232,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
                             if (framesTilFlash <= 0)
                             {
                                 framesTilFlash = UnityEngine.Random.Range(3, 7);
-                                FXM.InitiateMuzzleFlash(pos, (transform.position - p).normalized, UnityEngine.Random.Range(0.25f, 2f), Color.white, UnityEngine.Random.Range(0.5f, 1f));
+                                FXM.InitiateMuzzleFlash(pos, (transform.position - hitPoint).normalized, UnityEngine.Random.Range(0.25f, 2f), Color.white, UnityEngine.Random.Range(0.5f, 1f));
                             }
                         }
 
@@ -247,8 +247,8 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
                         {
                             if (ChainsawDebugMode) Debug.Log("Chainsaw: Spatial contact detected with " + col.name);
                             DamageablesToDo.Add(damageable);
-                            DamageableHitPoints.Add(p);
-                            DamageableHitNormals.Add((transform.position - p).normalized);
+                            DamageableHitPoints.Add(hitPoint);
+                            DamageableHitNormals.Add((transform.position - hitPoint).normalized);
 
                             // Detect if contact is a Sosig body link to manage lodging
                             SosigLink link = col.GetComponent<SosigLink>();
@@ -301,7 +301,7 @@ public class UnderbarrelChainsaw : AttachableMeleeWeapon
             DamageableHitPoints.Clear();
             DamageableHitNormals.Clear();
             Array.Clear(m_overlapResults, 0, m_overlapResults.Length);
-            TimeSinceDamageDealing = 0.1f; // Cutting tick rate
+            TimeTilDamageDealing = 0.1f; // Cutting tick rate
         }
 
         // Visual effects, audio pitch, and blade scrolling effect controls
