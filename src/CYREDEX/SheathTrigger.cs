@@ -50,8 +50,7 @@ public class SheathTrigger : MonoBehaviour {
                     // Take the bayonet and mount it to the track for insertion
                     Sheath.Bayonet = bayo;
                     Sheath.SetCollidersIgnore(true);
-                    FVRViveHand hand = bayo.m_hand;
-                    bayo.MountToTrackForInsertion(Sheath, hand);
+                    bayo.MountToTrackForInsertion(Sheath, bayo.m_hand);
                 }
             }
         }

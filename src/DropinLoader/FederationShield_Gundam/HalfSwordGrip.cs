@@ -198,11 +198,9 @@ public class HalfSwordGrip : FVRInteractiveObject
             applyRot = finalTargetWorldRot;
         }
 
-        Vector3 origin = mainHandPos;
-        Vector3 inverseRotatedOffset = applyRot * m_cachedLocalPoseOverride;
-        Vector3 targetPivotLockPos = origin - inverseRotatedOffset;
+        Vector3 rotatedOffset = applyRot * m_cachedLocalPoseOverride;
 
-        PrimaryObject.PivotLockPos = targetPivotLockPos;
+        PrimaryObject.PivotLockPos = mainHandPos - rotatedOffset;
         PrimaryObject.PivotLockRot = applyRot;
     }
 

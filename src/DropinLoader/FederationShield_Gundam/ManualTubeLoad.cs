@@ -204,8 +204,7 @@ public class ManualTubeLoad : FVRInteractiveObject
 
             m_loadingRound.SetAllCollidersToLayer(false, "NoCol");
 
-            float startOffset = Vector3.Dot(m_loadingHand.Input.Pos - CarrierComparePoint1.position, railNormal);
-            m_startHandOffset = startOffset;
+            m_startHandOffset = Vector3.Dot(m_loadingHand.Input.Pos - CarrierComparePoint1.position, railNormal);
             
             m_slideProgress = 0f;
             m_lastTickProgress = 0f;

@@ -48,10 +48,8 @@ internal class ManualRevolverEjectorRod : FVRInteractiveObject
     {
         if (Revolver == null || EjectorRod == null || EjectorRod.parent == null) return;
 
-        bool isHeld = this.IsHeld;
-
         // Auto-push using the trigger of the hand holding the revolver
-        if (Revolver.m_hand != null && Revolver.m_hand.Input.TriggerDown && Revolver.m_isStateToggled && !isHeld)
+        if (Revolver.m_hand != null && Revolver.m_hand.Input.TriggerDown && Revolver.m_isStateToggled && !IsHeld)
         {
             m_isAutoPushing = true;
             m_autoPushDir = 1;
@@ -78,13 +76,10 @@ internal class ManualRevolverEjectorRod : FVRInteractiveObject
                 }
             }
         }
-        else if (isHeld && m_hand != null)
+        else if (IsHeld && m_hand != null)
         {
             // Physical tracking: map hand position onto the rod movement line
-            Vector3 minLocal = Point_Rod_Forward.position;
-            Vector3 maxLocal = Point_Rod_Rearward.position;
-            
-            Vector3 targetPos = GetClosestValidPoint(minLocal, maxLocal, m_hand.Input.Pos);
+            Vector3 targetPos = GetClosestValidPoint(Point_Rod_Forward.position, Point_Rod_Rearward.position, m_hand.Input.Pos);
             float targetZ = EjectorRod.parent.InverseTransformPoint(targetPos).z;
 
             m_curSpeed = 0f;
