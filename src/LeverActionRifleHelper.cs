@@ -248,24 +248,24 @@ public class LeverActionRifleHelper : MonoBehaviour
         }
 
         FVRViveHand hand = m_firearm.m_hand;
-        bool touchpadTapDetected = false;
+        bool safetyTogglePressed = false;
 
         if (hand.IsInStreamlinedMode)
         {
             if (hand.Input.AXButtonDown)
             {
-                touchpadTapDetected = true;
+                safetyTogglePressed = true;
             }
         }
         else
         {
             if (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.up) < 45f)
             {
-                touchpadTapDetected = true;
+                safetyTogglePressed = true;
             }
         }
 
-        if (touchpadTapDetected)
+        if (safetyTogglePressed)
         {
             if (m_firearm.m_curLeverPos != LeverActionFirearm.ZPos.Rear || Mathf.Abs(m_firearm.m_curLeverRot - m_firearm.LeverAngleRange.y) > 1f)
             {

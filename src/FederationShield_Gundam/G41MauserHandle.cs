@@ -157,12 +157,12 @@ public class G41MauserHandle : FVRInteractiveObject
                 ReleaseButtonCollider.gameObject.layer = interactableLayer;
             }
 
-            G41MauserReleaseButton rb = ReleaseButtonCollider.gameObject.GetComponent<G41MauserReleaseButton>();
-            if (rb == null)
+            G41MauserReleaseButton releaseButton = ReleaseButtonCollider.gameObject.GetComponent<G41MauserReleaseButton>();
+            if (releaseButton == null)
             {
-                rb = ReleaseButtonCollider.gameObject.AddComponent<G41MauserReleaseButton>();
+                releaseButton = ReleaseButtonCollider.gameObject.AddComponent<G41MauserReleaseButton>();
             }
-            rb.Handle = this;
+            releaseButton.Handle = this;
         }
 
         if (EnableDebugLogging)
@@ -470,10 +470,10 @@ public class G41MauserHandle : FVRInteractiveObject
         if (Weapon.UsesClips && Weapon.ClipTrigger != null)
         {
             float lockZ = GetLockZ();
-            bool canPullMagazine = (m_currentZ <= lockZ);
-            if (canPullMagazine != Weapon.ClipTrigger.activeSelf)
+            bool canInsertClip = (m_currentZ <= lockZ);
+            if (canInsertClip != Weapon.ClipTrigger.activeSelf)
             {
-                Weapon.ClipTrigger.SetActive(canPullMagazine);
+                Weapon.ClipTrigger.SetActive(canInsertClip);
             }
         }
     }

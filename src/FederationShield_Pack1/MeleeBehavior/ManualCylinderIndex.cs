@@ -47,24 +47,24 @@ internal class ManualCylinderIndex : FVRAlternateGrip
         FVRViveHand holdingHand = GetHoldingHand();
         if (holdingHand != null)
         {
-            bool triggerDown = false;
+            bool indexPressed = false;
 
             if (holdingHand.IsInStreamlinedMode)
             {
                 if (holdingHand.Input.AXButtonDown || holdingHand.Input.BYButtonDown)
                 {
-                    triggerDown = true;
+                    indexPressed = true;
                 }
             }
             else
             {
                 if (holdingHand.Input.TouchpadDown)
                 {
-                    triggerDown = true;
+                    indexPressed = true;
                 }
             }
 
-            if (triggerDown && m_cooldownTimer <= 0f && Revolver.m_isStateToggled)
+            if (indexPressed && m_cooldownTimer <= 0f && Revolver.m_isStateToggled)
             {
                 if (debug) Debug.Log("ManualCylinderIndex: Indexing cylinder forward one chamber.");
                 
