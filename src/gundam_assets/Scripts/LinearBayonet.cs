@@ -103,8 +103,8 @@ public class LinearBayonet : AttachableMeleeWeapon {
             }
             Vector3 dir = (Sheath.UnsheathedPoint.position - Sheath.SheathedPoint.position).normalized;
 
-            Vector3 targetLocalPos = base.m_handPos - (dir * _grabOffset);
-            Vector3 constrainedWorldPos = GetClosestValidPoint(Sheath.UnsheathedPoint.position, Sheath.SheathedPoint.position, targetLocalPos);
+            Vector3 targetWorldPos = base.m_handPos - (dir * _grabOffset);
+            Vector3 constrainedWorldPos = GetClosestValidPoint(Sheath.UnsheathedPoint.position, Sheath.SheathedPoint.position, targetWorldPos);
 
             base.transform.position = constrainedWorldPos;
             base.transform.rotation = Sheath.SheathedPoint.rotation * Quaternion.Euler(RotationOffset);
@@ -123,7 +123,7 @@ public class LinearBayonet : AttachableMeleeWeapon {
                 return;
             }
 
-            float proj = Vector3.Dot(targetLocalPos - Sheath.SheathedPoint.position, dir);
+            float proj = Vector3.Dot(targetWorldPos - Sheath.SheathedPoint.position, dir);
             if (proj > maxPullDistance + DetachMargin) {
                 DetachBayonetFromSheath(hand);
             }

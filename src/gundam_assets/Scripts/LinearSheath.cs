@@ -120,8 +120,8 @@ public class LinearSheath : FVRPhysicalObject {
             }
             Vector3 dir = (UnsheathedPoint.position - SheathedPoint.position).normalized;
 
-            Vector3 targetLocalPos = base.m_handPos - (dir * _grabOffset);
-            Vector3 constrainedWorldPos = GetClosestValidPoint(UnsheathedPoint.position, SheathedPoint.position, targetLocalPos);
+            Vector3 targetWorldPos = base.m_handPos - (dir * _grabOffset);
+            Vector3 constrainedWorldPos = GetClosestValidPoint(UnsheathedPoint.position, SheathedPoint.position, targetWorldPos);
 
             transform.position = constrainedWorldPos;
             if (Bayonet != null) {
@@ -138,7 +138,7 @@ public class LinearSheath : FVRPhysicalObject {
                 return;
             }
 
-            float proj = Vector3.Dot(targetLocalPos - SheathedPoint.position, dir);
+            float proj = Vector3.Dot(targetWorldPos - SheathedPoint.position, dir);
             if (proj > maxPullDistance + DetachMargin) {
                 DetachSheathFromBayonet(hand);
             }
@@ -274,7 +274,7 @@ public class LinearSheath : FVRPhysicalObject {
     private void SetMeleeGunState(bool active) {
         if (Bayonet != null && Bayonet.curMount != null) {
             FVRFireArm parentGun = Bayonet.curMount.GetRootMount().Parent as FVRFireArm;
-            if (parentGun != null) parentGun.RegisterAttachedMeleeWeapon(active ? (AttachableMeleeWeapon)Bayonet : null);
+            if (parentGun != null) parentGun.RegisterAttachedMeleeWeapon(active ? Bayonet : null);
         }
     }
 
