@@ -218,7 +218,7 @@ public class PushFeedBoltAction : MonoBehaviour
         if (currentTrigger && !m_lastTriggerCycledState)
         {
             var currentMode = Rifle.GetFiringMode();
-            bool isSafeOrNone = currentMode != null && currentMode.ModeType == BoltActionRifle.FireSelectorModeType.Safe;
+            bool isSafe = currentMode != null && currentMode.ModeType == BoltActionRifle.FireSelectorModeType.Safe;
             bool isAltHeld = Rifle.IsAltHeld;
             bool handleForward = Rifle.BoltHandle != null && Rifle.BoltHandle.HandleState == BoltActionRifle_Handle.BoltActionHandleState.Forward;
             bool handleLockedDown = Rifle.BoltHandle != null && Rifle.BoltHandle.HandleRot != BoltActionRifle_Handle.BoltActionHandleRot.Up;
@@ -228,11 +228,11 @@ public class PushFeedBoltAction : MonoBehaviour
             bool chamberFull = Rifle.Chamber.IsFull;
             bool chamberSpent = Rifle.Chamber.IsSpent;
 
-            FVRFireArmRound looseRoundInChamber = Rifle.Chamber.GetRound();
-            string chamberRoundLabel = looseRoundInChamber != null ? looseRoundInChamber.RoundType.ToString() + ":" + looseRoundInChamber.RoundClass.ToString() : "NULL";
+            FVRFireArmRound chamberedRound = Rifle.Chamber.GetRound();
+            string chamberRoundLabel = chamberedRound != null ? chamberedRound.RoundType.ToString() + ":" + chamberedRound.RoundClass.ToString() : "NULL";
 
             Debug.Log(
-                "[PushFeed Diagnostic] Trigger Pulled! | Safe: " + isSafeOrNone +
+                "[PushFeed Diagnostic] Trigger Pulled! | Safe: " + isSafe +
                 " | AltHeld: " + isAltHeld +
                 " | HandleForward: " + handleForward +
                 " | HandleLockedDown: " + handleLockedDown +
@@ -270,15 +270,14 @@ public class PushFeedBoltAction : MonoBehaviour
             if (roundComp != null && roundComp.RootRigidbody != null)
             {
                 // Local-space drop velocity converted to world space, plus the player's movement
-                Vector3 appliedLocalVelocity = Rifle.transform.TransformVector(JamEjectionLocalVelocity);
-                Vector3 gravityFreeMovementVel = GM.CurrentMovementManager.GetFilteredVel();
+                Vector3 dropVelocity = Rifle.transform.TransformVector(JamEjectionLocalVelocity);
+                Vector3 playerMovementVel = GM.CurrentMovementManager.GetFilteredVel();
 
-                Vector3 gravityFailureVelocity = appliedLocalVelocity + gravityFreeMovementVel;
-                Vector3 appliedLocalAngularVelocity = Rifle.transform.TransformVector(JamEjectionLocalAngularVelocity);
+                Vector3 dropAngularVelocity = Rifle.transform.TransformVector(JamEjectionLocalAngularVelocity);
 
-                roundComp.RootRigidbody.velocity = gravityFailureVelocity;
+                roundComp.RootRigidbody.velocity = dropVelocity + playerMovementVel;
                 roundComp.RootRigidbody.maxAngularVelocity = 200f;
-                roundComp.RootRigidbody.angularVelocity = appliedLocalAngularVelocity;
+                roundComp.RootRigidbody.angularVelocity = dropAngularVelocity;
             }
         }
 
