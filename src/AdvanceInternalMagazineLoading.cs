@@ -309,7 +309,7 @@ public class AdvanceInternalMagazineLoading : MonoBehaviour
                     }
 
                     // Dynamically calculate required insertion depth based on current capacity
-                    float fullnessRatio = (float)InternalMagazine.m_numRounds / (float)Mathf.Max(InternalMagazine.m_capacity, 1);
+                    float fullnessRatio = (float)InternalMagazine.m_numRounds / Mathf.Max(InternalMagazine.m_capacity, 1);
                     float dynamicDepth = Mathf.Lerp(RequiredInsertionDepth, RequiredInsertionDepth * FullMagDepthMultiplier, fullnessRatio);
 
                     if (insertionDepth >= dynamicDepth)
